@@ -1,0 +1,20 @@
+using System.Windows;
+using System.Windows.Controls;
+using EvsaZo.Views.Clips;
+
+namespace EvsaZo.Views.TabContent
+{
+    public partial class RaceTab : UserControl
+    {
+        public RaceTab()
+        {
+            InitializeComponent();
+        }
+
+        public void Initialize(EvsaZo.Providers.IRacingSession iRacingProvider)
+        {
+            // Only the clips panel is wired here; MvpPanel gets nothing from this call.
+            ClipsPanelControl.Initialize(iRacingProvider);
+        }
+    }
+}
