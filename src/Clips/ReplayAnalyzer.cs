@@ -1,5 +1,4 @@
 using EvsaZo.Localization;
-using EvsaZo.Replay;
 
 namespace EvsaZo.Clips;
 

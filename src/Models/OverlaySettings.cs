@@ -51,6 +51,8 @@ namespace EvsaZo.Models
         public double LayoutTop { get; set; } = double.NaN;
         public double LayoutWidth { get; set; } = double.NaN;
         public double LayoutHeight { get; set; } = double.NaN;
+        /// <summary>Versión del formato de posiciones guardado en el ini.</summary>
+        public int LayoutVersion { get; set; }
 
         public double RaceFeedWidgetLeft { get; set; } = 40;
         public double RaceFeedWidgetTop { get; set; } = 140;

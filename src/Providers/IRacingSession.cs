@@ -138,7 +138,7 @@ public class IRacingSession
         // Official, though LeagueId keeps its value.
         var kind = weekend.Official == 1 ? SessionKind.Official
                  : leagueId > 0 ? SessionKind.League
-                 : SessionKind.Unofficial;
+                 : SessionKind.Hosted;
 
         SetKind(kind, leagueId, leagueSeasonId);
     }

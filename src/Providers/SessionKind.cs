@@ -1,4 +1,3 @@
-using IRSDKSharper;
 
 namespace EvsaZo.Providers
 {

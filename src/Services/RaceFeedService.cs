@@ -4,7 +4,6 @@ using System.Media;
 using System.Runtime.InteropServices;
 using EvsaZo.Clips;
 using EvsaZo.Localization;
-using IRSDKSharper;
 
 namespace EvsaZo.Services;
 

@@ -144,7 +144,7 @@ public class SettingsService
     {
         // The old column offsets are turned into screen positions, and the results are written
         // straight back to the ini.
-        var areas = OverlayLayout.MigrateV1(settings.OverlayLeft, settings.OverlayTop, new()
+        var areas = OverlayLayout.MigrateV1(settings.OverlayLeft, settings.OverlayTop, new Dictionary<string, Point>()
         {
             ["TimingWidget"] = new(settings.TimingWidgetLeft, settings.TimingWidgetTop),
             ["RivalWidget"] = new(settings.RivalWidgetLeft, settings.RivalWidgetTop),

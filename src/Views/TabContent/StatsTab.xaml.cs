@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Effects;
-using EvsaZo.Resources;
-using EvsaZo.Helpers;
 
 namespace EvsaZo.Views.TabContent;
 
