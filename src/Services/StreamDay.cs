@@ -51,7 +51,7 @@ namespace EvsaZo.Services
             {
                 try
                 {
-                    StreamDay saved = JsonSerializer.Deserialize<StreamDay>(File.ReadAllText(path), JsonOptions);
+                    StreamDay? saved = JsonSerializer.Deserialize<StreamDay>(File.ReadAllText(path), JsonOptions);
                     if (saved?.Date == today)
                     {
                         saved.Sessions ??= new List<StreamSession>();
@@ -70,7 +70,7 @@ namespace EvsaZo.Services
         /// <summary>La sesión de esa clave; si no está, la crea con create y la apunta.</summary>
         public StreamSession Get(string key, Func<StreamSession> create)
         {
-            StreamSession session = Sessions.FirstOrDefault(s => s.Key == key);
+            StreamSession? session = Sessions.FirstOrDefault(s => s.Key == key);
             if (session == null)
             {
                 session = create();

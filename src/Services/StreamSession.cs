@@ -58,9 +58,9 @@ namespace EvsaZo.Services
         public string BestLapText => LapText(BestLap);
         public string LastLapText => LapText(LastLap);
 
-        // "1:23.456"; vacío sin vuelta.
+        // "1:23.456", redondeado al milisegundo; vacío sin vuelta.
         private static string LapText(double seconds) => seconds <= 0
             ? ""
-            : TimeSpan.FromSeconds(seconds).ToString(@"m\:ss\.fff", CultureInfo.InvariantCulture);
+            : TimeSpan.FromMilliseconds(Math.Round(seconds * 1000)).ToString(@"m\:ss\.fff", CultureInfo.InvariantCulture);
     }
 }
