@@ -73,11 +73,11 @@ namespace EvsaZo
             // Escuchar cambios de posición y visibilidad en la configuración
             ViewModel.Settings.PropertyChanged += (s, e) =>
             {
-                if (e.PropertyName == nameof(AppSettings.OverlayLeft) || e.PropertyName == nameof(AppSettings.OverlayTop))
+                if (e.PropertyName == nameof(SettingsViewModel.OverlayLeft) || e.PropertyName == nameof(SettingsViewModel.OverlayTop))
                 {
                     PlaceTabs();
                 }
-                else if (e.PropertyName == nameof(AppSettings.ShowTimingWidget))
+                else if (e.PropertyName == nameof(SettingsViewModel.ShowTimingWidget))
                 {
                     if (ViewModel.Settings.ShowTimingWidget)
                     {
@@ -91,20 +91,20 @@ namespace EvsaZo
                             DriversTimingWidget.Visibility = Visibility.Collapsed);
                     }
                 }
-                else if (e.PropertyName == nameof(AppSettings.TimingWidgetLeft) ||
-                         e.PropertyName == nameof(AppSettings.TimingWidgetTop))
+                else if (e.PropertyName == nameof(SettingsViewModel.TimingWidgetLeft) ||
+                         e.PropertyName == nameof(SettingsViewModel.TimingWidgetTop))
                 {
                     Place(DriversTimingWidget, OverlayLayout.Timing);
                     DriversTimingWidget.PreviewPosition();
                 }
-                else if (e.PropertyName == nameof(AppSettings.RivalWidgetLeft) ||
-                         e.PropertyName == nameof(AppSettings.RivalWidgetTop))
+                else if (e.PropertyName == nameof(SettingsViewModel.RivalWidgetLeft) ||
+                         e.PropertyName == nameof(SettingsViewModel.RivalWidgetTop))
                 {
                     Place(RivalWidgetControl, OverlayLayout.Rival);
                     RivalWidgetControl.PreviewPosition();
                 }
-                else if (e.PropertyName == nameof(AppSettings.UndercutWidgetLeft) ||
-                         e.PropertyName == nameof(AppSettings.UndercutWidgetTop))
+                else if (e.PropertyName == nameof(SettingsViewModel.UndercutWidgetLeft) ||
+                         e.PropertyName == nameof(SettingsViewModel.UndercutWidgetTop))
                 {
                     Place(UndercutWidgetControl, OverlayLayout.Undercut);
                     UndercutWidgetControl.PreviewPosition();

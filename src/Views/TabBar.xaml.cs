@@ -384,7 +384,7 @@ namespace EvsaZo.Views
 			if (!iRacingInForeground || !onOverlay)
 			{
 				// Leaving the pre-race overlay: clear the selected tab.
-				if (!onOverlay && _mainWindowViewModel.CurrentTab != 0 && !Clips.ClipsService.Instance.IsRunning)
+				if (!onOverlay && _mainWindowViewModel.CurrentTab != 0 && !EvsaZo.Clips.ClipsService.Instance.IsRunning)
 					_mainWindowViewModel.CurrentTab = 0;
 
 				Visibility = Visibility.Hidden;

@@ -237,7 +237,7 @@ public sealed class WelcomeTour
 		if (target is { } t)
 			hole = new CombinedGeometry(GeometryCombineMode.Exclude, hole,
 				new RectangleGeometry(t, 6, 6));
-		_layer.Children.Add(new Path { Data = hole, Fill = Dim });
+		_layer.Children.Add(new System.Windows.Shapes.Path { Data = hole, Fill = Dim });
 
 		if (target is { } r)
 		{

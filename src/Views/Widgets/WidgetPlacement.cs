@@ -52,7 +52,7 @@ namespace EvsaZo.Views.Widgets
             Window window,
             Canvas layer,
             MainWindowViewModel viewModel,
-            IReadOnlyList<Target> targets)
+            params IReadOnlyList<Target> targets)
         {
             _window = window;
             _layer = layer;
