@@ -43,7 +43,7 @@ namespace EvsaZo.Views.TabContent
         readonly IxterelApiService _api = new();
         IRacingSession _session;
         int _userCustId;
-        SessionKind _kind = SessionKind.NoSession;
+        SessionKind _kind = SessionKind.Unknown;
         int _leagueId;
         int _leagueSeasonId;
         long _sessionId;
@@ -487,8 +487,7 @@ namespace EvsaZo.Views.TabContent
             string title = null, detail = null, icon = "🏁";
             switch (_kind)
             {
-                case SessionKind.NoSession:
-                case SessionKind.Offline:
+                case SessionKind.Unknown:
                     title = L.T("Sin sesión de liga");
                     detail = L.T("Entra en una sesión de liga o hosted de iRacing para ver el campeonato.");
                     break;
