@@ -80,6 +80,10 @@ namespace EvsaZo.Views.TabContent
                 lblClubUser.Text = $"[{irUser.ClubShortName}] - {irUser.ClubName}";
                 var lblClanUser = (TextBlock)this.FindName("lblClanUser");
                 lblClanUser.Text = irUser.ClanName ?? L.T("Sin equipo");
+                // The rows of a previous SetUser are cleared first, so a new load replaces the
+                // fields instead of adding them again.
+                GridDatos.RowDefinitions.Clear();
+                GridDatos.Children.Clear();
                 // Without a community Id the tab shows only the identity labels; no profile rows
                 // or picture are added, though the trophy counts still load.
                 if (user.Id == null)
@@ -91,8 +95,6 @@ namespace EvsaZo.Views.TabContent
 
                 // Datos del perfil
                 SetDatos(L.T("Miembro desde"), new TextBlock { Text = irUser.MemberSince.ToString("dd/MM/yyyy") });
-                // Every call appends new rows to GridDatos and never clears it, so calling SetUser
-                // twice shows each field twice.
                 SetDatos("City", new TextBox { Text = user.City ?? string.Empty }, control => { UpdateCityDriver((control as TextBox)!.Text); });
                 // The birth date row appears only when a date is stored, and the stored text must
                 // be in dd/MM/yyyy form or ParseExact throws inside the dispatcher call.

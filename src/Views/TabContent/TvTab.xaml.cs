@@ -63,7 +63,7 @@ namespace EvsaZo.Views.TabContent
 
             try
             {
-                var raw = await _api.GetOrNullAsync("communities/live");
+                var raw = await _api.GetOrNullSafeAsync("communities/live");
                 LiveStreams? live = null;
                 // An empty body or an "Error:" text from the service leaves live as null, which
                 // Show renders as a failed query rather than an empty list.
