@@ -64,6 +64,12 @@ public sealed class BackendStandIn : IDisposable
         lock (_docs) _docs[Key(path)] = JsonNode.Parse(json);
     }
 
+    /// <summary>Adds an item to the list document at the path, so tests sharing the server keep each other's items.</summary>
+    public void Add(string listPath, string json)
+    {
+        lock (_docs) Collection(Key(listPath)).Add(JsonNode.Parse(json));
+    }
+
     public string? Get(string path)
     {
         lock (_docs) return _docs.TryGetValue(Key(path), out var doc) ? doc?.ToJsonString() : null;
@@ -279,13 +285,12 @@ public sealed class BackendStandIn : IDisposable
 
     // ── iRacing look-ups ─────────────────────────────────────────────────────
 
-    /// <summary>The codes of the asked drivers from the "iracing/countries" map; null for unknown ones.</summary>
+    /// <summary>The codes of the asked drivers, each kept as document "iracing/countries/{id}"; null for unknown ones.</summary>
     private (int, object?) Countries(string custIds)
     {
-        var all = _docs.GetValueOrDefault("iracing/countries") as JsonObject;
         var reply = new JsonObject();
         foreach (var id in custIds.Split(',', StringSplitOptions.RemoveEmptyEntries))
-            reply[id] = all?[id]?.DeepClone();
+            reply[id] = _docs.GetValueOrDefault("iracing/countries/" + id)?.DeepClone();
         return (200, reply);
     }
 

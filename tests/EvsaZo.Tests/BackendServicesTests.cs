@@ -42,7 +42,7 @@ public class UserServiceTests
     [Fact]
     public async Task AKnownUserIsRenamedAndAFailedLookUpIsRetried()
     {
-        Backend.Server.Put("users", """[{"_id":"u2002","iracingId":2002,"username":"Old name","sessions":4}]""");
+        Backend.Server.Add("users", """{"_id":"u2002","iracingId":2002,"username":"Old name","sessions":4}""");
         var api = new IxterelApiService();
         var users = new UserService(api, new UserRepository(api), [TimeSpan.FromMilliseconds(50)]);
 
@@ -158,7 +158,7 @@ public class DriverCountriesTests
     public void CountriesAreFetchedInBatchesOfAHundredAndAskedOnce()
     {
         var ids = Enumerable.Range(770001, 250).ToList();
-        Backend.Server.Put("iracing/countries", "{" + string.Join(",", ids.Select(id => $"\"{id}\":\"{(id == 770002 ? "xyz" : "ES")}\"")) + "}");
+        foreach (var id in ids) Backend.Server.Put($"iracing/countries/{id}", id == 770002 ? "\"xyz\"" : "\"ES\"");
         var api = new IxterelApiService();
         var updated = 0;
         Action onUpdated = () => Interlocked.Increment(ref updated);
