@@ -61,16 +61,16 @@ public class SessionTests
             Assert.True(Wait.Until(() => session.IsConnected));
             // A flicker shorter than the confirmation delay is never published.
             SimulatorStandIn.Set("IsOnTrack", true);
-            Thread.Sleep(150);
+            Thread.Sleep(100);
             SimulatorStandIn.Set("IsOnTrack", false);
-            Thread.Sleep(500);
+            Thread.Sleep(600);
             Assert.False(session.IsOnTrack);
             lock (changes) Assert.Empty(changes);
 
+            var since = DateTime.UtcNow;
             SimulatorStandIn.Set("IsOnTrack", true);
-            Thread.Sleep(200);
-            Assert.False(session.IsOnTrack);
-            Assert.True(Wait.Until(() => session.IsOnTrack, 2000));
+            Assert.True(Wait.Until(() => session.IsOnTrack, 3000));
+            Assert.True(DateTime.UtcNow - since >= TimeSpan.FromMilliseconds(400));
             lock (changes) Assert.Equal(new[] { true }, changes);
         }
         finally
