@@ -171,7 +171,7 @@ public sealed class RaceFeedService
             // Los adelantamientos del propio coche se avisan al chat de las
             // comunidades, con la posición y la vuelta actuales.
             var overtakes = messages.Where(m =>
-                (m.Kind == FeedKind.Overtaking || m.Kind == FeedKind.Overtook)
+                (m.Kind == FeedKind.Overtake || m.Kind == FeedKind.Leader)
                 && m.Cars.Count == 2 && m.Cars[0] == _myCarIdx);
 
             foreach (var onTrack in overtakes)

@@ -33,6 +33,8 @@ namespace HerboldRacing
             public string? SimMode { get; set; }
             public int TeamRacing { get; set; }
             public int NumCarClasses { get; set; }
+            public string? TrackAirTemp { get; set; }
+            public string? TrackPrecipitation { get; set; }
             public WeekendOptionsModel? WeekendOptions { get; set; }
 
             public class WeekendOptionsModel
@@ -54,6 +56,7 @@ namespace HerboldRacing
                 public string? SessionType { get; set; }
                 public string? SessionName { get; set; }
                 public List<PositionModel>? ResultsPositions { get; set; }
+                public int ResultsLapsComplete { get; set; }
 
                 public class PositionModel
                 {
@@ -124,6 +127,7 @@ namespace HerboldRacing
                 public string? CarScreenNameShort { get; set; }
                 public string? CarClassShortName { get; set; }
                 public string? CarClassColor { get; set; }
+                public float CarClassEstLapTime { get; set; }
                 public int IRating { get; set; }
                 public string? LicString { get; set; }
                 public string? LicColor { get; set; }

@@ -60,7 +60,7 @@ namespace EvsaZo.Views.Race
             EditorPanel.Visibility = _selectedId == null ? Visibility.Collapsed : Visibility.Visible;
             // Delete is offered only once a note is stored for the selected driver, not merely
             // because a driver is selected.
-            EvsaZo.Visibility = _selectedId != null && _notes.Get(_selectedId.Value) != null
+            DeleteButton.Visibility = _selectedId != null && _notes.Get(_selectedId.Value) != null
                 ? Visibility.Visible : Visibility.Collapsed;
             if (_notes.LastError != null)
             {

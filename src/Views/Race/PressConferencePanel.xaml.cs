@@ -81,8 +81,8 @@ namespace EvsaZo.Views.Race
             // for example "  ok " against "ok" stays disabled.
             PublishButton.IsEnabled = !_press.IsBusy && StatementBox.Text.Trim().Length > 0
                 && StatementBox.Text.Trim() != (mine ?? "");
-            EvsaZo.Visibility = mine == null ? Visibility.Collapsed : Visibility.Visible;
-            EvsaZo.IsEnabled = !_press.IsBusy;
+            DeleteButton.Visibility = mine == null ? Visibility.Collapsed : Visibility.Visible;
+            DeleteButton.IsEnabled = !_press.IsBusy;
             // The counter uses the raw length, spaces included, against the 280-character limit
             // shown in the hint.
             CounterText.Text = $"{StatementBox.Text.Length}/{280}";

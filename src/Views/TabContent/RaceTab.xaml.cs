@@ -13,7 +13,8 @@ namespace EvsaZo.Views.TabContent
 
         public void Initialize(EvsaZo.Providers.IRacingSession iRacingProvider)
         {
-            // Only the clips panel is wired here; MvpPanel gets nothing from this call.
+            // Only the clips panel is wired here: the MVP, press and notes panels follow their
+            // services, which TabBar initialises.
             ClipsPanelControl.Initialize(iRacingProvider);
         }
     }

@@ -183,7 +183,7 @@ namespace EvsaZo.Views.Widgets
         {
             // Only passes and lead changes where our own car is the first car involved count as
             // our overtakes.
-            if (message.Kind is not (FeedKind.Leader or FeedKind.Pass) || message.Cars.Count == 0 ||
+            if (message.Kind is not (FeedKind.Leader or FeedKind.Overtake) || message.Cars.Count == 0 ||
                 message.Cars[0] != _myCarIdx || _previewing)
                 return;
 

@@ -169,13 +169,13 @@ public partial class RaceFeedWidget : UserControl, IPlacementPreview
         new FeedMessage(FeedKind.Overtake,
             new FeedPart[] { new("Alex Mora", true), new(L.T(" adelanta a "), false), new("Nina Vidal", true),
                 new(L.F(" y se coloca {0}", "P3"), false) },
-            new[] { 1, 2 }, false) { Who = "Alex Mora", Whom = "Nina Vidal", Detail = "P3" },
+            new[] { 1, 2 }, false, 0) { Who = "Alex Mora", Whom = "Nina Vidal", Detail = "P3" },
         new FeedMessage(FeedKind.OffTrack,
             new FeedPart[] { new("Tomas Ruiz", true), new(L.T(" se sale de pista") + L.F(" y pierde {0} posiciones", 10), false) },
-            new[] { 3 }, false) { Who = "Tomas Ruiz", Detail = L.F("−{0} pos.", 10) },
+            new[] { 3 }, false, 0) { Who = "Tomas Ruiz", Detail = L.F("−{0} pos.", 10) },
         new FeedMessage(FeedKind.Overtake,
             new FeedPart[] { new("Jaime Lago", true), new(L.T(" adelanta a "), false), new("Ivan Costa", true),
                 new(L.F(" y se coloca {0}", "P5"), false) },
-            new[] { 0, 4 }, true) { Who = "Jaime Lago", Whom = "Ivan Costa", Detail = "P5" },
+            new[] { 0, 4 }, true, 0) { Who = "Jaime Lago", Whom = "Ivan Costa", Detail = "P5" },
     };
 }

@@ -474,9 +474,11 @@ namespace EvsaZo.Views.Widgets
         {
             if (!_session!.IsOnTrack) return;
 
-            DriverCountries.Request(_api,
+            DriverCountries.Request(_api, new[]
+            {
                 DriverAt(_myCarIdx)?.UserID ?? 0,
-                DriverAt(_rivalCarIdx)?.UserID ?? 0);
+                DriverAt(_rivalCarIdx)?.UserID ?? 0,
+            });
 
             BuildHeaders();
             BuildData();

@@ -3,6 +3,13 @@ using System.Linq;
 
 namespace EvsaZo.Views.Widgets;
 
+/// <summary>One car of the undercut's field in a telemetry frame. Progress is lap plus fraction, as
+/// in <see cref="DuelCar"/>; -1 while the car has no lap.</summary>
+public readonly record struct UndercutCar(int CarIdx, string Name, int Lap, float Pct, bool OnPitRoad)
+{
+    public double Progress => Lap < 0 ? -1 : Lap + Pct;
+}
+
 /// <summary>One neighbour in the virtual order: its virtual position, the gap to the car in
 /// seconds, and whether it still owes a pit stop.</summary>
 public readonly record struct UndercutRow(
@@ -80,9 +87,9 @@ public sealed class UndercutTracker
         // Remember the race position the car held when it entered pit road.
         if (!wasInPit && _pitEntry.ContainsKey(myCarIdx)) _entryPosition = Position(myCar, cars);
 
-        // Nothing is shown until the car is back on track after a stop that passed the checks in
-        // TrackPitRoad.
-        if (!_active || myCar.OnPitRoad) return null;
+        // Nothing is shown until the car is back on track, with a lap, after a stop that passed the
+        // checks in TrackPitRoad.
+        if (!_active || myCar.OnPitRoad || myCar.Lap < 0) return null;
 
         // Runs once, on the first frame after the car leaves the pits. If no rival ahead
         // qualifies, the window closes without ever being shown.
