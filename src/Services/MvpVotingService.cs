@@ -357,6 +357,3 @@ public sealed class PressConferenceService : INotifyPropertyChanged
 
     public event PropertyChangedEventHandler? PropertyChanged;
 }
-
-/// <summary>A piece of a feed line's text, optionally emphasised.</summary>
-public record FeedPart(string Text, bool Strong = false);

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Linq;
-using System.Media;
 using System.Runtime.InteropServices;
 using EvsaZo.Clips;
 using EvsaZo.Localization;
@@ -30,6 +29,9 @@ public record FeedMessage(
         _ => L.T("BOXES"),
     };
 }
+
+/// <summary>A piece of a feed line's text, optionally emphasised.</summary>
+public record FeedPart(string Text, bool Strong = false);
 
 public record FeedCar(int CarIdx, string Name, int ClassId, string ClassName);
 

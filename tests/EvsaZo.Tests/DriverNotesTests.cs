@@ -1,0 +1,42 @@
+using EvsaZo.Services;
+
+namespace EvsaZo.Tests;
+
+public class DriverNotesTests
+{
+    private static readonly DateTime Noon = new(2026, 12, 1, 12, 0, 0, DateTimeKind.Utc);
+
+    private static DriverNote Note(int driverId, string name, int minutes, string text, bool synced = false) =>
+        new() { DriverId = driverId, DriverName = name, UpdatedAt = Noon.AddMinutes(minutes), Text = text, Synced = synced };
+
+    [Fact]
+    public void SyncKeepsTheNewestNoteOfEachDriverAndUploadsTheLocalWinners()
+    {
+        var local = new[] { Note(1, "Bea", 10, "local nueva"), Note(2, "Ana", 0, "local vieja", synced: true) };
+        var server = new[] { Note(1, "Bea", 5, "servidor vieja"), Note(2, "Ana", 20, "servidor nueva") };
+
+        var (merged, upload) = DriverNotesSync.Merge(local, server, []);
+
+        Assert.Equal(new[] { "servidor nueva", "local nueva" }, merged.Select(n => n.Text));
+        Assert.Equal(new[] { 1 }, upload.Select(n => n.DriverId));
+        Assert.False(upload[0].Synced);
+        Assert.True(merged[0].Synced);
+    }
+
+    [Fact]
+    public void EqualTimesKeepTheServerCopyAndDeletesWinOverBothSides()
+    {
+        var local = new[]
+        {
+            Note(1, "Bea", 0, "igual"),
+            Note(2, "Ana", 0, "borrada en otro sitio", synced: true),
+            Note(3, "Eva", 0, "nunca subida"),
+        };
+        var server = new[] { Note(1, "Bea", 0, "igual servidor"), Note(4, "Luz", 0, "borrado pendiente") };
+
+        var (merged, upload) = DriverNotesSync.Merge(local, server, new[] { 4 });
+
+        Assert.Equal(new[] { "igual servidor", "nunca subida" }, merged.Select(n => n.Text));
+        Assert.Equal(new[] { 3 }, upload.Select(n => n.DriverId));
+    }
+}

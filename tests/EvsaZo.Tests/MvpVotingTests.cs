@@ -1,0 +1,57 @@
+using EvsaZo.Services;
+
+namespace EvsaZo.Tests;
+
+public class MvpVotingTests
+{
+    [Fact]
+    public void TheVoteOpensAtTheRacesCheckeredFlagOrOnceTheSessionMovesPastIt()
+    {
+        var race = MvpVotingRules.RaceSessionNum(new[] { (0, "Practice"), (1, "Race"), (2, "Race"), (3, "Open Practice") });
+        Assert.Equal(2, race);
+
+        Assert.False(MvpVotingRules.IsOpen(race, 1, 5));
+        Assert.False(MvpVotingRules.IsOpen(race, 2, 4));
+        Assert.True(MvpVotingRules.IsOpen(race, 2, 5));
+        Assert.True(MvpVotingRules.IsOpen(race, 3, 1));
+    }
+
+    [Fact]
+    public void WithoutARaceSessionTheVoteNeverOpens()
+    {
+        var race = MvpVotingRules.RaceSessionNum(new[] { (0, "Practice"), (1, "Lone Qualify") });
+        Assert.Null(race);
+        Assert.False(MvpVotingRules.IsOpen(race, 5, 6));
+    }
+
+    [Fact]
+    public void CandidatesLeaveOutTheVoterPaceCarSpectatorsAndRepeatsAndFollowTheResult()
+    {
+        var drivers = new[]
+        {
+            new MvpDriver(0, 10, "Pace Car", "0", true, false),
+            new MvpDriver(1, 11, "Ana", "7", false, false),
+            new MvpDriver(2, 12, "Bea", "12", false, false),
+            new MvpDriver(3, 13, "Yo", "3", false, false),
+            new MvpDriver(4, 14, "Mirón", "", false, true),
+            new MvpDriver(5, 12, "Bea", "12", false, false),
+            new MvpDriver(6, 15, "Carla", "21", false, false),
+        };
+        var positions = new Dictionary<int, int> { [1] = 2, [2] = 1, [6] = 0 };
+
+        var candidates = MvpVotingRules.Candidates(drivers, positions, selfUserId: 13);
+
+        Assert.Equal(new[] { "P1  ·  #12  Bea", "P2  ·  #7  Ana", "#21  Carla" }, candidates.Select(c => c.Display));
+    }
+
+    [Fact]
+    public void ResultsParseAndServerErrorsReadAsNoData()
+    {
+        var results = MvpVotingRules.ParseResults(
+            """{"subsession_id": 5, "total_votes": 3, "votes": [{"driver_id": 12, "display_name": "Bea", "votes": 3}], "my_vote": {"driver_id": 12, "display_name": "Bea"}}""");
+        Assert.Equal((3, "Bea", 12), (results.TotalVotes, results.Votes[0].DriverName, results.MyVote!.DriverId));
+
+        Assert.Null(MvpVotingRules.ParseResults("Error: 500"));
+        Assert.Null(MvpVotingRules.ParseResults("{no es json"));
+    }
+}
