@@ -101,7 +101,7 @@ public class ClipJob
                 // the replay's own order whatever order the user picked in.
                 selected = reviewed.Selected.OrderBy(e => e.SessionNum).ThenBy(e => e.Time).ToList();
                 createSummary = reviewed.CreateSummary;
-                titleLines = reviewed.TitleLines;
+                titleLines = reviewed.TitleLines.ToList();
                 Report("selection", L.F("{0} clips elegidos para grabar", selected.Count));
             }
             if (selected.Count == 0)
@@ -546,7 +546,7 @@ public class ClipJob
                 if (!await recorder.StartRecordingAsync(token))
                     throw new InvalidOperationException(L.F("{0} no ha empezado a grabar (¿ya estaba grabando?)", recorder.Name));
                 started = true;
-                if (!await Task.Run(() => sdk.Play(speed: 1, fastMotion: 3), token))
+                if (!await Task.Run(() => sdk.Play(speed: 1, timeoutSeconds: 3), token))
                     throw new InvalidOperationException(L.T("iRacing no ha empezado a reproducir la repetición"));
 
                 // The recording length is timed by wall clock, so it assumes playback at speed 1

@@ -538,7 +538,7 @@ public class ReplayAnalyzer
         var to = Math.Min(tapeEnd ?? double.MaxValue, from + StartSearchSeconds);
         // The search starts 10 s before the class start, never below 0, so a crossing right at the
         // start is not missed, and it stops after one lap.
-        var moment = RaceLogic.FindFirstCrossing(t => PctsAt(session.Num, t), new[] { me }, Math.Max(0, from - 10), to, maxLaps: 1);
+        var moment = RaceLogic.FindFirstCrossing(t => PctsAt(session.Num, t), new[] { me }, Math.Max(0, from - 10), to, minCars: 1);
         if (moment == null)
         {
             Report("warning", L.T("No he encontrado tu paso por meta en la salida: la portada del resumen irá con fondo liso"));

@@ -306,9 +306,9 @@ public sealed class ReplaySdk : IDisposable
     }
 
     // Advances to the next incident using the sim's own incident search,
-    // waits for the frame move, then returns frame, session and session time
-    // read after the move. Returns null at the boundary.
-    public (int frame, int session, double time)? NextIncident()
+    // waits for the frame move, then returns the car the camera went to,
+    // session and session time read after the move. Returns null at the boundary.
+    public (int CarIdx, int Session, double Time)? NextIncident()
     {
         int baseline = ReplayFrameNum;
         _irsdk.ReplaySearch(IRacingSdkEnum.RpySrchMode.NextIncident);
@@ -317,7 +317,7 @@ public sealed class ReplaySdk : IDisposable
         if (!WaitFrameChange(baseline, TimeSpan.FromSeconds(10)))
             return null;       // boundary reached
         Thread.Sleep(300);     // let the session/time readbacks settle
-        return (ReplayFrameNum, ReplaySessionNum, ReplaySessionTime);
+        return (CamCarIdx, ReplaySessionNum, ReplaySessionTime);
     }
 
     // Hides the sim UI for clean captures; disposing the result restores the

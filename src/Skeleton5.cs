@@ -1,2 +1,0 @@
-// TEMPORARY (issue 5 removes this file): empty types so the full build gets past the XAML pass.
-namespace EvsaZo.Clips { public class VideoExporter {} }
