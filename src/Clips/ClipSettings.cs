@@ -26,8 +26,8 @@ public class ClipSettings
     /// <summary>
     /// Whether clips cover all cars or only the focus car's class.
     /// </summary>
-    public string ClipScope { get; set; } = "class";   // all | class
-    public string OvertakeRole { get; set; } = "both"; // passes | defenses | both
+    public string ClipScope { get; set; } = "class";   // all | class | mine
+    public string OvertakeRole { get; set; } = "both"; // made | received | both
 
     public bool IncludeRaceStart { get; set; } = true;
     public bool IncludeOvertakes { get; set; } = true;
