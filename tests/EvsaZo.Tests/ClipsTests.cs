@@ -131,3 +131,137 @@ public class ClipsTests
         }
     }
 }
+
+/// <summary>The rules the replay scan and the clip choice rest on.</summary>
+public class ClipRulesTests
+{
+    private static readonly Dictionary<int, string> Names = new() { [0] = "Ana", [1] = "Bea" };
+
+    [Fact]
+    public void DetectorConfirmsAHeldPassFromTheFirstAttemptAndIgnoresASwapBack()
+    {
+        var detector = new TelemetryEventDetector(Names, detectOvertakes: true, detectOffTracks: false);
+        for (double t = 0; t <= 14; t += 0.5)
+        {
+            // Car 0 runs 0.01 lap behind, pokes ahead at 2 s and drops back, then passes for good at 10 s.
+            var gap = t == 2 ? 0.005 : t < 10 ? -0.01 : t == 10 ? 0.005 : 0.01;
+            detector.Feed(t, [1, 1], [(float)(0.5 + gap), 0.5f], [3, 3], [false, false]);
+        }
+        var pass = Assert.Single(detector.Events);
+        Assert.Equal(("overtake", 2.0, 10.0, 0), (pass.Type, pass.Time, pass.EndTime!.Value, pass.FocusCar!.Value));
+        Assert.Equal([0, 1], pass.Cars);
+    }
+
+    private static ClipEvent At(string type, double time, int session = 0, params int[] cars)
+        => new() { Type = type, Time = time, SessionNum = session, Cars = [.. cars], Description = type };
+
+    [Fact]
+    public void SelectionMergesCloseMomentsAndSpreadsTheLimitAfterTheStart()
+    {
+        var merged = EventSelection.MergeClose([At("overtake", 100, 0, 0, 1), At("race_start", 99),
+            At("contact", 103, 0, 1, 2), At("off_track", 102, 1, 3)], window: 4);
+        Assert.Equal(["race_start", "overtake", "off_track"], merged.Select(e => e.Type));
+        Assert.Equal([0, 1, 2], merged[1].Cars);
+        Assert.Equal("overtake (+1 más)", merged[1].Description);
+
+        var events = Enumerable.Range(0, 10).Select(i => At("overtake", i * 60)).Append(At("race_start", 5)).ToList();
+        var chosen = EventSelection.Select(events, maxClips: 5);
+        Assert.Equal([5.0, 0, 180, 360, 540], chosen.Select(e => e.Time));
+        Assert.Empty(EventSelection.Select(events, 0));
+    }
+
+    [Fact]
+    public void ScopeMineKeepsThePlayersMomentsInTheChosenRole()
+    {
+        var events = new[] { At("overtake", 10, 0, 0, 1), At("overtake", 20, 0, 1, 0), At("overtake", 30, 0, 1, 2),
+            At("race_start", 0) };
+        var made = EventSelection.FilterScope(events, "mine", playerCarIdx: 0, overtakeRole: "made");
+        Assert.Equal([10.0, 0], made.Select(e => e.Time));
+        var classOnly = EventSelection.FilterScope(events, "class", 0, classes: new Dictionary<int, int> { [0] = 1, [1] = 1, [2] = 2 });
+        Assert.Equal([10.0, 20, 0], classOnly.Select(e => e.Time));
+    }
+
+    [Fact]
+    public void ClipWindowsFitTheMomentAndTheTape()
+    {
+        var s = new ClipSettings { DurationOvertake = 20, BattleMaxDuration = 40, MinClipDuration = 5 };
+        var pass = new ClipEvent { Type = "overtake", Time = 100, EndTime = 104 };
+        var (start, end) = ClipPlanning.Window(pass, s)!.Value;
+        Assert.Equal((86.67, 110.67), (Math.Round(start, 2), Math.Round(end, 2)));
+        pass.TapeEnd = 105;
+        Assert.Equal((81.0, 105.0), ClipPlanning.Window(pass, s)!.Value);
+        var battle = new ClipEvent { Type = "battle", Time = 100, EndTime = 120 };
+        Assert.Equal((97.0, 123.0), ClipPlanning.Window(battle, s)!.Value);
+        Assert.Null(ClipPlanning.Window(new ClipEvent { Type = "off_track", Time = 2, TapeStart = 0, TapeEnd = 3 }, s));
+    }
+
+    [Fact]
+    public void GreenAndLineCrossingsAreNarrowedDownOnTheTape()
+    {
+        Assert.InRange(RaceLogic.FindGreen(t => t < 37.3 ? 3 : 4, 0, 120)!.Value, 37.3, 37.8);
+        Assert.Null(RaceLogic.FindGreen(_ => 4, 0, 120));
+
+        // Cars 0 and 1 cross the line at 10 s and 15 s, car 2 at 50 s.
+        IReadOnlyList<float> Pcts(double t) => new[] { 0.9, 0.85, 0.5 }.Select(p => (float)((p + 0.01 * t) % 1)).ToArray();
+        Assert.InRange(RaceLogic.FindFirstCrossing(Pcts, [0], 0, 120, minCars: 1)!.Value, 10, 10.3);
+        // A pack of three closes at 50 s: the two early cars, more than 10 s ahead, are left out.
+        Assert.InRange(RaceLogic.FindFirstCrossing(Pcts, [0, 1, 2], 0, 120, minCars: 3)!.Value, 50, 50.3);
+        Assert.Null(RaceLogic.FindFirstCrossing(Pcts, [2], 0, 40));
+    }
+
+    [Fact]
+    public void TapeBoundsSpanSessions()
+    {
+        var tape = new TapeBounds { StartSession = 0, StartTime = 100, EndSession = 2, EndTime = 50 };
+        Assert.Equal([true, false, false, true], new[] { tape.Contains(1, 0), tape.Contains(0, 99), tape.Contains(2, 51), tape.Contains(2, 50) });
+        Assert.Equal([(100.0, (double?)null), (0, null), (0, 50)], new[] { tape.SessionLimits(0), tape.SessionLimits(1), tape.SessionLimits(2) });
+    }
+
+    [Fact]
+    public void LiveEventLogIsSavedLoadedAndPruned()
+    {
+        var dir = Media.TempDir();
+        var log = new LiveEventLog { SubSessionId = 42 };
+        log.GetOrAddSession(3, isRace: true).Events.Add(At("overtake", 12, 3, 0, 1));
+        log.Save(dir);
+        var loaded = LiveEventLog.Load(42, dir)!;
+        Assert.Equal([0, 1], loaded.Session(3)!.Events.Single().Cars);
+        Assert.True(loaded.Session(3)!.IsRace);
+
+        File.SetLastWriteTimeUtc(LiveEventLog.PathFor(42, dir), DateTime.UtcNow.AddDays(-31));
+        new LiveEventLog { SubSessionId = 43 }.Save(dir);
+        LiveEventLog.Prune(30, dir);
+        Assert.Null(LiveEventLog.Load(42, dir));
+        Assert.NotNull(LiveEventLog.Load(43, dir));
+        File.WriteAllText(LiveEventLog.PathFor(43, dir), "{roto");
+        Assert.Null(LiveEventLog.Load(43, dir));
+    }
+
+    [Fact]
+    public void ClipSettingsRoundTripAndBadValuesFallBack()
+    {
+        var ini = Path.Combine(Media.TempDir(), "ixterel.ini");
+        var service = new ClipSettingsService(ini);
+        var s = service.Load();
+        s.ObsPort = 4460;
+        s.OutputFormats = ["square", "pc"];
+        s.BattleMaxGap = 0.35;
+        s.PreferredCameraGroups = [];
+        s.DurationOvertake = 12;
+        service.Save(s);
+        var back = service.Load();
+        Assert.Equal((4460, 0.35, 12), (back.ObsPort, back.BattleMaxGap, back.DurationOvertake));
+        Assert.Equal(["square", "pc"], back.OutputFormats);
+        Assert.Empty(back.PreferredCameraGroups);
+
+        var raw = new EvsaZo.Services.IniFile(ini);
+        raw.Write("Clips", "settings_version", "1");
+        raw.Write("Clips", "max_clips", "muchos");
+        raw.Write("Clips", "audio", "altavoz");
+        raw.Write("Clips", "output_formats", "");
+        var bad = service.Load();
+        var d = new ClipSettings();
+        Assert.Equal((d.MaxClips, "music", d.DurationOvertake), (bad.MaxClips, bad.Audio, bad.DurationOvertake));
+        Assert.Equal(d.OutputFormats, bad.OutputFormats);
+    }
+}
