@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using EvsaZo.Clips;
+using EvsaZo.Providers;
 using EvsaZo.Tests.Support;
 using HerboldRacing;
 
@@ -52,6 +54,44 @@ public class ClipsTests
         Assert.Equal("vertical", Path.GetFileName(Path.GetDirectoryName(summary)));
         Assert.Contains(steps, s => s.Step == "scene" && s.Message.Contains("Escena"));
         Assert.Equal("done", steps[^1].Step);
+    }
+
+    [Fact]
+    public void LiveEventRecorderLogsTheGreenAndTheOvertakeOfARace()
+    {
+        SimulatorStandIn.Reset();
+        foreach (var flag in new[] { "IsOnTrack", "IsGarageVisible", "IsReplayPlaying" }) SimulatorStandIn.Set(flag, false);
+        SimulatorStandIn.Set("SessionNum", 0);
+        SimulatorStandIn.SetSessionInfo(ClipTape.Yaml.Replace("505550", "505551"));
+        var path = LiveEventLog.PathFor(505551);
+        if (File.Exists(path)) File.Delete(path);
+        var session = new IRacingSession();
+        LiveEventRecorder.Instance.Initialize(session);
+        session.Activate();
+        try
+        {
+            SimulatorStandIn.Connected = true;
+            // Session time runs four times faster than the wall clock: the 26 s race takes 6.5 s.
+            var clock = Stopwatch.StartNew();
+            for (double t = 0; t <= 26; t = clock.Elapsed.TotalSeconds * 4)
+            {
+                SimulatorStandIn.Set("SessionTime", t);
+                foreach (var (name, value) in ClipTape.At(t)) SimulatorStandIn.Set(name, value);
+                Thread.Sleep(50);
+            }
+            SimulatorStandIn.Connected = false;
+            // The log is saved every 10 s and once more on disconnecting.
+            Assert.True(Wait.Until(() => LiveEventLog.Load(505551)?.Session(0)?.To > 25));
+            var race = LiveEventLog.Load(505551)!.Session(0)!;
+            Assert.InRange(race.Green!.Value, 4, 5.5);
+            var pass = Assert.Single(race.Events, e => e.Type == "overtake");
+            Assert.Equal(0, pass.FocusCar);
+        }
+        finally
+        {
+            session.Deactivate();
+            File.Delete(path);
+        }
     }
 
     [Fact]

@@ -134,28 +134,27 @@ public static class ClipTape
         SimulatorStandIn.SetSessionInfo(Yaml);
         var frames = new List<ReplayFrame>();
         for (double t = 0; t <= 26; t += 0.25)
-        {
-            float p0 = (float)(0.28 + 0.0265 * t), p1 = (float)(0.30 + 0.025 * t);
-            frames.Add(new ReplayFrame
-            {
-                SessionNum = 0,
-                SessionTime = t,
-                Variables = new()
-                {
-                    ["SessionState"] = t < 4 ? 3 : 4,
-                    ["CarIdxLap"] = Cars(1, 1, -1),
-                    ["CarIdxLapDistPct"] = Cars(p0, p1, -1f),
-                    ["CarIdxTrackSurface"] = Cars(3, 3, -1),
-                    ["CarIdxOnPitRoad"] = Cars(false, false, false),
-                    ["CarIdxEstTime"] = Cars(p0 * 40, p1 * 40, 0f),
-                    ["CarIdxPosition"] = p0 > p1 ? Cars(1, 2, 0) : Cars(2, 1, 0),
-                    ["CarIdxClassPosition"] = p0 > p1 ? Cars(1, 2, 0) : Cars(2, 1, 0),
-                    ["CarIdxSteer"] = Cars(0f, 0f, 0f),
-                },
-            });
-        }
+            frames.Add(new ReplayFrame { SessionNum = 0, SessionTime = t, Variables = At(t) });
         SimulatorStandIn.LoadTape(frames);
         SimulatorStandIn.Connected = true;
+    }
+
+    /// <summary>What the simulator shows at session time t.</summary>
+    public static Dictionary<string, object> At(double t)
+    {
+        float p0 = (float)(0.28 + 0.0265 * t), p1 = (float)(0.30 + 0.025 * t);
+        return new()
+        {
+            ["SessionState"] = t < 4 ? 3 : 4,
+            ["CarIdxLap"] = Cars(1, 1, -1),
+            ["CarIdxLapDistPct"] = Cars(p0, p1, -1f),
+            ["CarIdxTrackSurface"] = Cars(3, 3, -1),
+            ["CarIdxOnPitRoad"] = Cars(false, false, false),
+            ["CarIdxEstTime"] = Cars(p0 * 40, p1 * 40, 0f),
+            ["CarIdxPosition"] = p0 > p1 ? Cars(1, 2, 0) : Cars(2, 1, 0),
+            ["CarIdxClassPosition"] = p0 > p1 ? Cars(1, 2, 0) : Cars(2, 1, 0),
+            ["CarIdxSteer"] = Cars(0f, 0f, 0f),
+        };
     }
 
     private static T[] Cars<T>(T car0, T car1, T rest)
