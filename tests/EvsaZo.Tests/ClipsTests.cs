@@ -145,6 +145,22 @@ public class ClipsTests
     }
 
     [Fact]
+    public async Task SummaryPutsATitleCardOverTheCoverFrameBeforeTheClips()
+    {
+        var dir = Media.TempDir();
+        var clip = Media.Clip(dir, "160x90", 1, audio: true);
+        var exporter = new VideoExporter(new ClipSettings { VideoEncoder = "cpu", ExportQuality = "normal" });
+        var cover = Path.Combine(dir, "cover.png");
+        Assert.True(await exporter.ExtractFrameAsync(clip, 0.5, cover, CancellationToken.None));
+
+        var output = Path.Combine(dir, "resumen.mp4");
+        Assert.True(await exporter.BuildSummaryAsync([clip, clip], ["Carrera", "Spa"], output, CancellationToken.None, cover));
+        Assert.Equal((160, 90, true), Media.Probe(output));
+        // Three seconds of title, then the two clips of one second.
+        Assert.Contains("Duration: 00:00:05", Media.Ffmpeg("-i", output));
+    }
+
+    [Fact]
     public async Task WithoutFfmpegOnlyThePcFormatIsMadeAsACopy()
     {
         var dir = Media.TempDir();
