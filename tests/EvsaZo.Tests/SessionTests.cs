@@ -9,13 +9,19 @@ namespace EvsaZo.Tests;
 [Collection("Simulator")]
 public class SessionTests
 {
-    [Fact]
-    public void SessionKindFollowsTheYamlAndResetsOnDisconnect()
+    /// <summary>A disconnected simulator with the car off track, garage closed and no replay.</summary>
+    private static void ResetOffTrack()
     {
         SimulatorStandIn.Reset();
         SimulatorStandIn.Set("IsOnTrack", false);
         SimulatorStandIn.Set("IsGarageVisible", false);
         SimulatorStandIn.Set("IsReplayPlaying", false);
+    }
+
+    [Fact]
+    public void SessionKindFollowsTheYamlAndResetsOnDisconnect()
+    {
+        ResetOffTrack();
         var session = new IRacingSession();
         session.Activate();
         try
@@ -46,10 +52,7 @@ public class SessionTests
     [Fact]
     public void OnTrackIsPublishedOnlyOnceItHoldsSteady()
     {
-        SimulatorStandIn.Reset();
-        SimulatorStandIn.Set("IsOnTrack", false);
-        SimulatorStandIn.Set("IsGarageVisible", false);
-        SimulatorStandIn.Set("IsReplayPlaying", false);
+        ResetOffTrack();
         SimulatorStandIn.SetSessionInfo(Wait.SessionYaml(official: 1, leagueId: 0));
         SimulatorStandIn.Connected = true;
         var session = new IRacingSession();
