@@ -78,6 +78,7 @@ namespace HerboldRacing
         {
             lock (Lock)
             {
+                Advance();
                 object value = ReplayValue(name) ?? Lookup(name)
                     ?? throw new KeyNotFoundException($"Variable '{name}' not found");
                 return value is Array array ? array.GetValue(index)! : value;
@@ -86,7 +87,6 @@ namespace HerboldRacing
 
         private static object? Lookup(string name)
         {
-            Advance();
             if (_tape.Count > 0 && _tape[_cursor].Variables.TryGetValue(name, out var fromFrame))
                 return fromFrame;
             return Variables.TryGetValue(name, out var value) ? value : null;
@@ -95,7 +95,6 @@ namespace HerboldRacing
         private static object? ReplayValue(string name)
         {
             if (_tape.Count == 0) return null;
-            Advance();
             var frame = _tape[_cursor];
             return name switch
             {
