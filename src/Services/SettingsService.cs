@@ -13,8 +13,8 @@ public class SettingsService
     private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private const string AppName = "EvsaZo";
     /// <summary>
-    /// Both names are currently equal, so the legacy deletes also remove the current entry before
-    /// it is rewritten.
+    /// Both names are currently equal: reading then skips the legacy migration, and a save deletes
+    /// the entry just before it is rewritten.
     /// </summary>
     private const string AppNameLegacy = "EvsaZo";
     /// <summary>Sección del ini donde se guardan las preferencias.</summary>
@@ -259,7 +259,7 @@ public class SettingsService
                 return false;
 
             bool hasNew = key.GetValue(AppName) is not null;
-            if (key.GetValue(AppNameLegacy) is { } oldVal)
+            if (AppNameLegacy != AppName && key.GetValue(AppNameLegacy) is { } oldVal)
             {
                 if (!hasNew && oldVal?.ToString() is { Length: > 0 } path)
                     key.SetValue(AppName, path);

@@ -576,9 +576,9 @@ namespace EvsaZo.Services
         {
             try
             {
-                // Before the first sample there is no loaded day, so an empty day dated today is
-                // written instead.
-                StreamDay day = _day ?? new StreamDay { Date = DateTime.Now.ToString("yyyy-MM-dd") };
+                // Before the first sample there is no loaded day, so today's saved day is loaded, as
+                // the sample path does.
+                StreamDay day = _day ??= StreamDay.LoadToday(Path.Combine(Folder, "hoy.json"), DateTime.Now);
                 // Social links are re-read from the user on every write, so changes show without
                 // waiting for the profile refresh.
                 _profile.Social = StreamProfile.SocialOf(_users?.User);

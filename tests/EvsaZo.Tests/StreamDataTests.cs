@@ -67,17 +67,28 @@ public class StreamDataTests
         (f2[0], f2[1], f2[2]) = (12.5f, 10.25f, 15f);
         SimulatorStandIn.Set("CarIdxClassPosition", classPositions);
         SimulatorStandIn.Set("CarIdxF2Time", f2);
-        SimulatorStandIn.SetSessionInfo(Wait.SessionYaml(official: 1, leagueId: 0, extra: Sessions, drivers: Drivers));
+        SimulatorStandIn.SetSessionInfo(Wait.SessionYaml(official: 1, leagueId: 0, extra: Sessions,
+            drivers: Drivers.Replace("UserName: Yo", "UserName: Yo\n   IsSpectator: 1")));
 
         var session = new IRacingSession();
         StreamDataService.Instance.Initialize(session, new UserService(null, null, Array.Empty<TimeSpan>()));
-        var started = new[] { DateTime.Now, DateTime.Now.AddSeconds(2) }.Select(t => t.AddSeconds(-400).ToString("HH:mm"));
         session.Activate();
         try
         {
+            // Spectating takes no sample, but the disconnect writes the files: the earlier race stays in the day.
             SimulatorStandIn.Connected = true;
+            Assert.True(Wait.Until(() => session.IsConnected));
+            SimulatorStandIn.Connected = false;
             string directo = Path.Combine(folder, "directo.json");
             Assert.True(Wait.Until(() => File.Exists(directo)));
+            File.Delete(directo);
+            Assert.Equal(new[] { "788-1" }, StreamDay.LoadToday(Path.Combine(folder, "hoy.json"), DateTime.Now).Sessions.Select(x => x.Key));
+
+            SimulatorStandIn.SetSessionInfo(Wait.SessionYaml(official: 1, leagueId: 0, extra: Sessions, drivers: Drivers));
+            var started = new[] { DateTime.Now, DateTime.Now.AddSeconds(40) }.Select(t => t.AddSeconds(-400).ToString("HH:mm"));
+            SimulatorStandIn.Connected = true;
+            // The spectator's telemetry already counted as a sample, so the next one waits the 30 s interval.
+            Assert.True(Wait.Until(() => File.Exists(directo), 40000));
             using (var doc = JsonDocument.Parse(File.ReadAllText(directo)))
             {
                 var root = doc.RootElement;
