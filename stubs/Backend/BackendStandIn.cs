@@ -3,8 +3,10 @@
 // "iracing/leagues.json" is the document "iracing/leagues"), and does the few things the program's
 // services ask of the real one, written from those callers: users (create, look-up by iRacing or
 // backend id, rename, ping), communities (list, requests, admin review behind X-Admin-Key), MVP
-// votes and the countries look-up. Not the real backend; tests start it in-process, a run starts
-// it with `dotnet run --project stubs/Backend -- [port] [seed folder]`.
+// votes, the press conference, driver notes and the countries look-up. Every seeded file is also
+// served as it is at its relative path (e.g. a voice bank under downloads/voz/). Not the real
+// backend; tests start it in-process, a run starts it with
+// `dotnet run --project stubs/Backend -- [port] [seed folder]`.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -49,13 +51,17 @@ public sealed class BackendStandIn : IDisposable
         return server;
     }
 
-    /// <summary>Loads every *.json file under the folder as the document named by its relative path.</summary>
+    /// <summary>
+    /// Loads every *.json file under the folder as the document named by its relative path, and
+    /// keeps every file as it is, served at its relative path with its extension.
+    /// </summary>
     public void Seed(string folder)
     {
-        foreach (var file in Directory.GetFiles(folder, "*.json", SearchOption.AllDirectories))
+        foreach (var file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
         {
-            var key = Path.GetRelativePath(folder, file)[..^".json".Length].Replace('\\', '/');
-            Put(key, File.ReadAllText(file));
+            var key = Path.GetRelativePath(folder, file).Replace('\\', '/');
+            if (key.EndsWith(".json")) Put(key[..^".json".Length], File.ReadAllText(file));
+            _files[key] = File.ReadAllBytes(file);
         }
     }
 
@@ -155,6 +161,20 @@ public sealed class BackendStandIn : IDisposable
                 return Vote(JsonNode.Parse(body)!);
             case ("GET", ["iracing", "votes", "mvp", var subsession]):
                 return (200, Tally(subsession, args.GetValueOrDefault("voterId")));
+            case ("GET", ["iracing", "press", var subsession]):
+                return (200, Press(subsession));
+            case ("POST", ["iracing", "press"]):
+                return Publish(JsonNode.Parse(body)!);
+            case ("DELETE", ["iracing", "press", var subsession, var author]):
+                Replace("iracing/press/" + subsession, "author_id", author);
+                return (200, Press(subsession));
+            case ("GET", ["iracing", "notes", var owner]):
+                return (200, Collection("iracing/notes/" + owner).DeepClone());
+            case ("POST", ["iracing", "notes"]):
+                return SaveNote(JsonNode.Parse(body)!);
+            case ("DELETE", ["iracing", "notes", var owner, var driver]):
+                Replace("iracing/notes/" + owner, "driver_id", driver);
+                return (200, new JsonObject { ["ok"] = true });
             case ("GET", ["communities"]):
                 return (200, Filter(Collection("communities"), "status", "approved"));
             case ("GET", ["communities", "requests", "mine", var requester]):
@@ -229,6 +249,15 @@ public sealed class BackendStandIn : IDisposable
 
     private static JsonArray Filter(JsonArray list, string field, string value) =>
         new(list.OfType<JsonObject>().Where(o => o[field]?.ToString() == value).Select(o => (JsonNode)o.DeepClone()).ToArray());
+
+    /// <summary>Takes out of the list at the path the items whose field has the value, and adds the item if given.</summary>
+    private void Replace(string listPath, string field, string value, JsonNode? item = null)
+    {
+        var list = Collection(listPath);
+        foreach (var old in list.OfType<JsonObject>().Where(o => o[field]?.ToString() == value).ToList())
+            list.Remove(old);
+        if (item != null) list.Add(item);
+    }
 
     private static JsonObject Error(string message) => new() { ["error"] = message };
 
@@ -331,6 +360,29 @@ public sealed class BackendStandIn : IDisposable
                 ["display_name"] = mine["driver_name"]?.DeepClone(),
             },
         };
+    }
+
+    // ── Press conference and driver notes ────────────────────────────────────
+
+    /// <summary>One statement per author and subsession; a new one replaces the author's last one.</summary>
+    private (int, object?) Publish(JsonNode statement)
+    {
+        var subsession = statement["subsession_id"]!.GetValue<int>().ToString();
+        Replace("iracing/press/" + subsession, "author_id", statement["author_id"]!.ToString(), statement);
+        return (200, Press(subsession));
+    }
+
+    private JsonObject Press(string subsession)
+    {
+        var statements = Collection("iracing/press/" + subsession);
+        return new JsonObject { ["statements"] = statements.DeepClone(), ["total"] = statements.Count };
+    }
+
+    /// <summary>One note per driver and owner (viewer_id); a newer one replaces the owner's last one.</summary>
+    private (int, object?) SaveNote(JsonNode note)
+    {
+        Replace("iracing/notes/" + note["viewer_id"]!.GetValue<int>(), "driver_id", note["driver_id"]!.ToString(), note);
+        return (200, note.DeepClone());
     }
 
     // ── Communities ──────────────────────────────────────────────────────────
