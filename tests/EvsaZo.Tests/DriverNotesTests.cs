@@ -1,4 +1,5 @@
 using EvsaZo.Services;
+using EvsaZo.Tests.Support;
 
 namespace EvsaZo.Tests;
 
@@ -38,5 +39,34 @@ public class DriverNotesTests
 
         Assert.Equal(new[] { "igual servidor", "nunca subida" }, merged.Select(n => n.Text));
         Assert.Equal(new[] { 3 }, upload.Select(n => n.DriverId));
+    }
+
+    /// <summary>A PC of the owner: its own notes folder, signed in, its first sync done.</summary>
+    private static DriverNotesService Pc(int owner)
+    {
+        var pc = new DriverNotesService(Directory.CreateTempSubdirectory("evsazo-notes-").FullName, new IxterelApiService());
+        var changes = 0;
+        pc.Changed += () => Interlocked.Increment(ref changes);
+        pc.SetOwner(owner);
+        Assert.True(Wait.Until(() => changes >= 2));   // SetOwner's own, then the sync's
+        return pc;
+    }
+
+    [Fact]
+    public async Task ANoteSavedOnOnePcShowsOnTheOtherAfterSyncAndADeleteReachesTheServer()
+    {
+        const int owner = 4401;
+        var desk = Pc(owner);
+        var laptop = Pc(owner);
+
+        await desk.SaveAsync(12, "Bea", DriverRatings.Careful, "frena tarde");
+        await desk.SaveAsync(12, "Bea", DriverRatings.Clean, "limpia");
+        await laptop.SyncAsync();
+        Assert.Equal(("limpia", DriverRatings.Clean, null), (laptop.Get(12)!.Text, laptop.Get(12)!.Rating, laptop.LastError));
+
+        await laptop.DeleteAsync(12);
+        await desk.SyncAsync();
+        Assert.Empty(desk.All);
+        Assert.Equal("[]", Backend.Server.Get($"iracing/notes/{owner}"));
     }
 }

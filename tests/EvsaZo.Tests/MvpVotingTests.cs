@@ -1,4 +1,7 @@
+using EvsaZo.Providers;
 using EvsaZo.Services;
+using EvsaZo.Tests.Support;
+using HerboldRacing;
 
 namespace EvsaZo.Tests;
 
@@ -53,5 +56,70 @@ public class MvpVotingTests
 
         Assert.Null(MvpVotingRules.ParseResults("Error: 500"));
         Assert.Null(MvpVotingRules.ParseResults("{no es json"));
+    }
+}
+
+[Collection("Simulator")]
+public class PressConferenceTests
+{
+    /// <summary>Race 505660 at its checkered flag (Ana P1, Bea P2), seen by the given driver.</summary>
+    private static string Race(int self) => $"""
+        WeekendInfo:
+         SeriesID: 123
+         SubSessionID: 505660
+        SessionInfo:
+         Sessions:
+         - SessionNum: 0
+           SessionType: Race
+           ResultsPositions:
+           - Position: 1
+             CarIdx: 0
+           - Position: 2
+             CarIdx: 1
+        DriverInfo:
+         DriverUserID: {self}
+         Drivers:
+         - CarIdx: 0
+           UserID: 6601
+           UserName: Ana
+         - CarIdx: 1
+           UserID: 6602
+           UserName: Bea
+        """;
+
+    [Fact]
+    public async Task TwoDriversPublishOneReplacesHisStatementAndDeletesItAndTheResultsFollow()
+    {
+        var press = PressConferenceService.Instance;
+        SimulatorStandIn.Reset();
+        SimulatorStandIn.Set("SessionNum", 0);
+        SimulatorStandIn.Set("SessionState", 5);
+        SimulatorStandIn.SetSessionInfo(Race(6601));
+        SimulatorStandIn.Connected = true;
+        var session = new IRacingSession();
+        MvpVotingService.Instance.Initialize(session);
+        session.Activate();
+        try
+        {
+            Assert.True(Wait.Until(() => press.CanWrite && MvpVotingService.Instance.VoterId == 6601));
+            Assert.True(await press.PublishAsync("Buena carrera"));
+
+            SimulatorStandIn.SetSessionInfo(Race(6602));
+            Assert.True(Wait.Until(() => MvpVotingService.Instance.VoterId == 6602));
+            Assert.True(await press.PublishAsync("Primera"));
+            Assert.True(await press.PublishAsync("Me quedo con esta"));
+            Assert.Equal(new[] { "P1  ·  Ana: Buena carrera", "P2  ·  Bea: Me quedo con esta" },
+                press.Results!.Statements.Select(s => s.Header + ": " + s.Text));
+            Assert.Equal(2, press.Results.Total);
+
+            await press.DeleteAsync();
+            Assert.Null(press.Mine);
+            await press.RefreshAsync();
+            Assert.Equal((1, "Buena carrera"), (press.Results!.Total, press.Results.Statements.Single().Text));
+        }
+        finally
+        {
+            session.Deactivate();
+        }
     }
 }
