@@ -405,23 +405,33 @@ public class ClipJob
         var recorder = RecorderFactory.Create(_settings);
         var deadline = DateTime.UtcNow + waitFor;
         var waitingReported = false;
-        while (true)
+        // A cancel or a failed attempt while waiting releases the recorder too: the caller never
+        // receives it.
+        try
         {
-            if (await recorder.ConnectAsync(token))
+            while (true)
             {
-                Report("recorder", L.F("Conectado con {0}", name));
-                return recorder;
+                if (await recorder.ConnectAsync(token))
+                {
+                    Report("recorder", L.F("Conectado con {0}", name));
+                    return recorder;
+                }
+                // The deadline is checked after each attempt, so at least one connection try always
+                // happens.
+                if (DateTime.UtcNow >= deadline)
+                    break;
+                if (!waitingReported)
+                {
+                    Report("recorder", L.F("{0} todavía no acepta conexiones, reintentando hasta {1} s...", name, (int)waitFor.TotalSeconds));
+                    waitingReported = true;
+                }
+                await Task.Delay(3000, token);
             }
-            // The deadline is checked after each attempt, so at least one connection try always
-            // happens.
-            if (DateTime.UtcNow >= deadline)
-                break;
-            if (!waitingReported)
-            {
-                Report("recorder", L.F("{0} todavía no acepta conexiones, reintentando hasta {1} s...", name, (int)waitFor.TotalSeconds));
-                waitingReported = true;
-            }
-            await Task.Delay(3000, token);
+        }
+        catch
+        {
+            recorder.Dispose();
+            throw;
         }
         // The unconnected recorder is released here, because the caller receives null and will not
         // dispose it.
@@ -461,7 +471,9 @@ public class ClipJob
             throw new InvalidOperationException(L.F("La escena \"{0}\" no existe en {1}", scene, recorder.Name));
         Report("scene", L.F("Escena de grabación: {0}", scene));
         // Dejar recomponerse la salida antes de la primera grabación.
-        await Task.Delay(1000, token);
+        // Without the token, so a cancel in this second still hands the previous scene back for
+        // the finally block in RunAsync to restore.
+        await Task.Delay(1000);
         // null means there is nothing to restore: either no scene could be read, or the recorder
         // was already on the clip scene.
         return previous is null || previous.Equals(scene, StringComparison.OrdinalIgnoreCase)

@@ -90,7 +90,7 @@ namespace EvsaZo.Localization
         /// Formato con huecos en el texto español ({0}, {1}...) y (en inglés) el formato inglés de esa clave.
         /// </summary>
         public static string F(string spanishFormat, params object[] args) =>
-            string.Format(CultureInfo.CurrentCulture, T(spanishFormat), args);
+            string.Format(Culture, T(spanishFormat), args);
 
         /// <summary>
         /// Starts empty so T works before Init, returning the Spanish text.

@@ -92,10 +92,10 @@ public class Achievement
     {
         get
         {
-            // Parsing uses the current culture, so the same text can give a different date on
-            // another system locale.
-            if (System.DateTime.TryParse(WeekStart, out var d))
-                return d.ToString("dd/MM/yy");
+            // Parsed and formatted with the invariant culture, so every system locale reads the
+            // same date and shows it with slashes.
+            if (System.DateTime.TryParse(WeekStart, System.Globalization.CultureInfo.InvariantCulture, out var d))
+                return d.ToString("dd/MM/yy", System.Globalization.CultureInfo.InvariantCulture);
             return WeekStart ?? "—";
         }
     }

@@ -70,12 +70,15 @@ public class IRacingSession
         _provider.OnConnectionStateChanged += connected =>
         {
             IsConnected = connected;
-            // On disconnect the session kind is reset so consumers never keep showing a league or
-            // official state from a previous session.
+            // On disconnect the session kind and the on-track, garage and replay flags are reset so
+            // consumers never keep showing a state from a previous session.
             if (!connected)
             {
                 HasSession = false;
                 SetKind(SessionKind.Unknown, 0, 0);
+                var hadContext = IsOnTrack || IsGarageVisible;
+                IsOnTrack = IsGarageVisible = IsReplayPlaying = false;
+                if (hadContext) OnContextChanged?.Invoke(false, false);
             }
             OnConnectionStateChanged?.Invoke(connected);
         };

@@ -47,13 +47,16 @@ namespace EvsaZo.Services
                 if (_buffer.Count > MaxBufferLines) _buffer.Dequeue();
             }
             // File errors are swallowed so logging can never break the caller; the buffer line is
-            // already added.
-            try
+            // already added. The lock keeps two threads' appends from colliding.
+            lock (_lock)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(_logPath));
-                File.AppendAllText(_logPath, line + Environment.NewLine);
+                try
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(_logPath));
+                    File.AppendAllText(_logPath, line + Environment.NewLine);
+                }
+                catch { }
             }
-            catch { }
         }
 
         private static readonly string _errorLogPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EvsaZo", "errors.log");

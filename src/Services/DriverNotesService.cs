@@ -63,6 +63,7 @@ public sealed class DriverNotesService
     public async Task SyncAsync()
     {
         var owner = OwnerId;
+        var data = _data;
         if (owner <= 0)
         {
             return;
@@ -80,20 +81,26 @@ public sealed class DriverNotesService
 
         // Deletes go first; only those confirmed are removed, and the rest still mask server
         // copies in the merge.
-        foreach (var driverId in _data.PendingDeletes.ToList())
+        foreach (var driverId in data.PendingDeletes.ToList())
         {
             if (await DeleteRemoteAsync(owner, driverId))
             {
-                _data.PendingDeletes.Remove(driverId);
+                data.PendingDeletes.Remove(driverId);
             }
         }
 
-        var (merged, upload) = DriverNotesSync.Merge(_data.Notes, server, _data.PendingDeletes);
-        _data.Notes = merged;
+        var (merged, upload) = DriverNotesSync.Merge(data.Notes, server, data.PendingDeletes);
+        data.Notes = merged;
 
         foreach (var note in upload)
         {
             note.Synced = await UploadAsync(owner, note);
+        }
+        // A profile switched while deleting or uploading has loaded its own notes: this merge is
+        // left out of its file, and the next sync of this owner repeats what did not stick.
+        if (data != _data)
+        {
+            return;
         }
         // A fully successful upload clears the error; a partial failure keeps whatever message was
         // already there.

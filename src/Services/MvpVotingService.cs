@@ -274,10 +274,11 @@ public sealed class PressConferenceService : INotifyPropertyChanged
 
     private PressConferenceService()
     {
-        // A new race clears the last one's statements.
+        // A new race clears the last one's statements; any other change (the vote opening) is
+        // passed on, since IsOpen and CanWrite follow the vote.
         _race.PropertyChanged += (_, _) =>
         {
-            if (_race.SubsessionId == _subsession) return;
+            if (_race.SubsessionId == _subsession) { Raise(); return; }
             _subsession = _race.SubsessionId;
             Results = null;
             Message = "";

@@ -149,8 +149,9 @@ public sealed class RaceFeedService
             }
 
             // The engine is created lazily and kept between samples so it can compare positions
-            // over time; it is rebuilt after any reset.
-            _engine ??= new RaceFeedEngine(_cars, _myCarIdx, _settings.Mode, _settings.MyClassOnly);
+            // over time; it is rebuilt after any reset. The local keeps this sample's engine when
+            // settings applied on the UI thread clear the field.
+            var engine = _engine ??= new RaceFeedEngine(_cars, _myCarIdx, _settings.Mode, _settings.MyClassOnly);
 
             // Fresh arrays on every sample, so the message list passed to the UI thread never
             // shares buffers with a later read.
@@ -166,7 +167,7 @@ public sealed class RaceFeedService
             data.GetFloatArray("CarIdxBestLapTime", best, 0, MaxCars);
 
             var sessionTime = Convert.ToDouble(data.GetValue("SessionTime", 0));
-            var messages = _engine.Feed(sessionTime, lap, dist, surface, pit, best);
+            var messages = engine.Feed(sessionTime, lap, dist, surface, pit, best);
 
             // Los adelantamientos del propio coche se avisan al chat de las
             // comunidades, con la posición y la vuelta actuales.
@@ -178,7 +179,7 @@ public sealed class RaceFeedService
             {
                 // The position comes from the engine rank, and the lap is read only when the car
                 // index is inside the array bounds.
-                if (_engine.RankOf(_myCarIdx) is { } position
+                if (engine.RankOf(_myCarIdx) is { } position
                     && _myCarIdx >= 0 && _myCarIdx < lap.Length)
                 {
                     StreamChat.ReportOvertake(_myCustId, _myName, onTrack.Whom, position, lap[_myCarIdx]);

@@ -401,16 +401,11 @@ namespace EvsaZo.Services
 
                     lock (_lock)
                     {
-                        // The answer is applied to whatever session is current when it arrives,
-                        // which may differ from the session that made the request. The cache entry
-                        // still belongs to this key.
+                        // The answer goes to the session that made the request, in the day's log,
+                        // whichever session is current when it arrives.
                         _seriesInfo[key] = leido;
-
-                        if (_current != null)
-                        {
-                            _current.Series = leido.Name;
-                            _current.SeriesLogo = leido.Logo;
-                        }
+                        s.Series = leido.Name;
+                        s.SeriesLogo = leido.Logo;
 
                         Write();
                     }
@@ -476,15 +471,10 @@ namespace EvsaZo.Services
                     lock (_lock)
                     {
                         _logos[key] = (logo, map);
-                        // The setter runs only on the current session. If there is no current
-                        // session, the cached value is applied on the next sample through the
-                        // branch above.
-                        StreamSession actual = _current;
-                        if (actual != null)
-                        {
-                            set(actual, logo, map);
-                            Write();
-                        }
+                        // The setter runs on the session that made the request, in the day's log,
+                        // whichever session is current when it arrives.
+                        set(s, logo, map);
+                        Write();
                     }
                 }
                 catch (Exception ex)

@@ -75,10 +75,12 @@ namespace EvsaZo.Services
         /// </summary>
         public async Task LoadAsync(int driverId)
         {
-            // Zero or negative ids and the already loaded driver do nothing, so repeated session
-            // updates cause no extra requests.
+            // Zero or negative ids and the already loaded driver start no load, so repeated session
+            // updates cause no extra requests. Back to the loaded driver, a loop still loading
+            // another one is relieved, so it can't replace the driver in session.
             if (driverId <= 0 || driverId == _loadedDriverId)
             {
+                if (driverId > 0) Volatile.Write(ref _loadingDriverId, 0);
                 return;
             }
 

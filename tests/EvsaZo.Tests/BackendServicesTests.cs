@@ -40,7 +40,7 @@ public class UserServiceTests
     }
 
     [Fact]
-    public async Task AKnownUserIsRenamedAndAFailedLookUpIsRetried()
+    public async Task AKnownUserIsRenamedAndAFailedLookUpIsRetriedWhileItsDriverIsInSession()
     {
         Backend.Server.Add("users", """{"_id":"u2002","iracingId":2002,"username":"Old name","sessions":4}""");
         var api = new IxterelApiService();
@@ -55,6 +55,14 @@ public class UserServiceTests
         Assert.Equal("New name", users.User.Username);
         Assert.Equal(5, users.User.Sessions);
         Assert.DoesNotContain("POST users", Backend.Server.Requests.Where(r => r.Contains("2002")));
+
+        // Another driver's load is retrying when the session goes back to the loaded driver.
+        var other = users.LoadAsync(2003);
+        Assert.True(Wait.Until(() => Backend.Server.Requests.Contains("GET iracing/userInfo/2003")));
+        await users.LoadAsync(2002);
+        Backend.Server.Put("iracing/userInfo/2003", """{"custId":2003,"displayName":"Otro"}""");
+        await other.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("u2002", users.User.Id);
     }
 }
 

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using EvsaZo.Services;
 using EvsaZo.Tests.Support;
 
@@ -68,5 +69,25 @@ public class DriverNotesTests
         await desk.SyncAsync();
         Assert.Empty(desk.All);
         Assert.Equal("[]", Backend.Server.Get($"iracing/notes/{owner}"));
+    }
+
+    [Fact]
+    public void ASwitchToAnotherProfileWhileASyncSendsItsDeletesKeepsTheTwoProfilesApart()
+    {
+        const int first = 4402, second = 4403;
+        Backend.Server.Add($"iracing/notes/{first}",
+            $$$"""{"viewer_id":{{{first}}},"driver_id":7,"driver_name":"Eva","text":"del primer perfil","updated_at":"2026-12-01T12:00:00Z"}""");
+        var folder = Directory.CreateTempSubdirectory("evsazo-notes-").FullName;
+        File.WriteAllText(Path.Combine(folder, $"driver_notes_{first}.json"),
+            JsonSerializer.Serialize(new { notes = Array.Empty<DriverNote>(), pending_deletes = Enumerable.Range(100, 200) }));
+        var pc = new DriverNotesService(folder, new IxterelApiService());
+        int Deletes() => Backend.Server.Requests.Count(r => r.StartsWith($"DELETE iracing/notes/{first}/"));
+
+        pc.SetOwner(first);
+        Assert.True(Wait.Until(() => Deletes() > 0));
+        pc.SetOwner(second);
+
+        Assert.True(Wait.Until(() => Deletes() == 200, 10000));
+        Assert.False(Wait.Until(() => pc.All.Count > 0, 1000));
     }
 }

@@ -98,10 +98,14 @@ public class PressConferenceTests
         SimulatorStandIn.Connected = true;
         var session = new IRacingSession();
         MvpVotingService.Instance.Initialize(session);
+        var toldWritable = false;
+        System.ComponentModel.PropertyChangedEventHandler told = (_, _) => toldWritable |= press.CanWrite;
+        press.PropertyChanged += told;
         session.Activate();
         try
         {
             Assert.True(Wait.Until(() => press.CanWrite && MvpVotingService.Instance.VoterId == 6601));
+            Assert.True(Wait.Until(() => toldWritable));
             Assert.True(await press.PublishAsync("Buena carrera"));
 
             SimulatorStandIn.SetSessionInfo(Race(6602));
@@ -119,6 +123,7 @@ public class PressConferenceTests
         }
         finally
         {
+            press.PropertyChanged -= told;
             session.Deactivate();
         }
     }
