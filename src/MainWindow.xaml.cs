@@ -379,7 +379,7 @@ namespace EvsaZo
                 }
                 // This throws if the process has exited; the catch then treats the window as not
                 // in front.
-                var process = Process.GetProcessById((int)foregroundPid);
+                using var process = Process.GetProcessById((int)foregroundPid);
                 if (string.Equals(process.ProcessName, "iRacingSim64DX11", StringComparison.OrdinalIgnoreCase))
                 {
                     // Only the simulator's own window is remembered as the area to cover.

@@ -140,7 +140,11 @@ namespace EvsaZo.Views.Race
             // written straight away.
             NoteBox.Text = "";
             RatingNone.IsChecked = true;
-            ShowStatus(L.T("Nota borrada"), false);
+            // As on save, a failure shows no success message and leaves the service's LastError.
+            if (_notes.LastError == null)
+            {
+                ShowStatus(L.T("Nota borrada"), false);
+            }
         }
 
         private void ShowStatus(string text, bool error)

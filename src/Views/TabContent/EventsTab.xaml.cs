@@ -50,20 +50,35 @@ namespace EvsaZo.Views.TabContent
                 await Task.WhenAll(leaguesTask, eventsTask, myLeaguesTask);
 
                 // Each result is checked on its own, so one failed endpoint does not blank the
-                // other tables. An empty body or one starting with "Error:" keeps the previous
-                // list and grid. A JSON null deserializes to an empty list and clears that table.
+                // other tables. An empty body, one starting with "Error:" or malformed JSON keeps
+                // the previous list and grid. A JSON null deserializes to an empty list and clears
+                // that table.
                 var leaguesResult = leaguesTask.Result;
                 if (!string.IsNullOrEmpty(leaguesResult) && !leaguesResult.StartsWith("Error:"))
                 {
-                    _leagues = JsonSerializer.Deserialize<List<LeagueSummary>>(leaguesResult, _jsonOptions) ?? new();
-                    PopulateLeagues();
+                    try
+                    {
+                        _leagues = JsonSerializer.Deserialize<List<LeagueSummary>>(leaguesResult, _jsonOptions) ?? new();
+                        PopulateLeagues();
+                    }
+                    catch (JsonException e)
+                    {
+                        AppLogger.Log("[EventsTab] Respuesta de ligas no válida: " + e.Message);
+                    }
                 }
 
                 var eventsResult = eventsTask.Result;
                 if (!string.IsNullOrEmpty(eventsResult) && !eventsResult.StartsWith("Error:"))
                 {
-                    _upcomingEvents = JsonSerializer.Deserialize<List<UpcomingEvent>>(eventsResult, _jsonOptions) ?? new();
-                    PopulateUpcomingEvents();
+                    try
+                    {
+                        _upcomingEvents = JsonSerializer.Deserialize<List<UpcomingEvent>>(eventsResult, _jsonOptions) ?? new();
+                        PopulateUpcomingEvents();
+                    }
+                    catch (JsonException e)
+                    {
+                        AppLogger.Log("[EventsTab] Respuesta de eventos no válida: " + e.Message);
+                    }
                 }
 
                 // Without a positive customer id the My Leagues table is never rebuilt, so it
@@ -73,8 +88,15 @@ namespace EvsaZo.Views.TabContent
                     var myLeaguesResult = myLeaguesTask.Result;
                     if (!string.IsNullOrEmpty(myLeaguesResult) && !myLeaguesResult.StartsWith("Error:"))
                     {
-                        _myLeagues = JsonSerializer.Deserialize<List<UserLeagueParticipation>>(myLeaguesResult, _jsonOptions) ?? new();
-                        PopulateMyLeagues();
+                        try
+                        {
+                            _myLeagues = JsonSerializer.Deserialize<List<UserLeagueParticipation>>(myLeaguesResult, _jsonOptions) ?? new();
+                            PopulateMyLeagues();
+                        }
+                        catch (JsonException e)
+                        {
+                            AppLogger.Log("[EventsTab] Respuesta de mis ligas no válida: " + e.Message);
+                        }
                     }
                 }
             }

@@ -35,7 +35,8 @@ namespace EvsaZo.Views.TabContent
             InitializeComponent();
 
             lblVersion.Text = L.F("Versión: {0} - {1}", currentVersion, copyright);
-            AttachQuickButtonHandlers();
+            // The quick buttons only exist in the visual tree once the control is loaded.
+            Loaded += (s, e) => AttachQuickButtonHandlers();
 
             btnInstallUpdate.Click += async (s, e) =>
             {
@@ -62,7 +63,9 @@ namespace EvsaZo.Views.TabContent
             var buttons = FindVisualChildren<Button>(this);
             foreach (var b in buttons)
             {
-                if (b.Tag != null) b.Click += QuickButton_Click;
+                if (b.Tag == null) continue;
+                b.Click -= QuickButton_Click; // Loaded fires each time the tab is shown
+                b.Click += QuickButton_Click;
             }
         }
 
@@ -119,7 +122,7 @@ namespace EvsaZo.Views.TabContent
         private async Task DownloadAndInstallAsync(string downloadUrl)
         {
             string folder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-            string ext = Path.GetExtension(downloadUrl);
+            string ext = Path.GetExtension(IxterelApiService.Absolute(downloadUrl).AbsolutePath);
             if (string.IsNullOrEmpty(ext)) ext = ".exe";
             string tempFile = Path.Combine(folder, "EvsaZoUpdate" + ext);
 

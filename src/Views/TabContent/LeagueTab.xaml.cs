@@ -155,6 +155,9 @@ namespace EvsaZo.Views.TabContent
             {
                 _season = null;
                 _seasonError = null;
+                // A load still running for the previous season must not store its reply.
+                _seasonGeneration++;
+                _seasonLoading = false;
                 if (_kind == SessionKind.League)
                 {
                     _ = LoadSeasonAsync();

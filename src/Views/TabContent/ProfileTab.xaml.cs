@@ -95,36 +95,36 @@ namespace EvsaZo.Views.TabContent
 
                 // Datos del perfil
                 SetDatos(L.T("Miembro desde"), new TextBlock { Text = irUser.MemberSince.ToString("dd/MM/yyyy") });
-                SetDatos("City", new TextBox { Text = user.City ?? string.Empty }, control => { UpdateCityDriver((control as TextBox)!.Text); });
+                SetDatos("City", new TextBox { Text = user.City ?? string.Empty }, control => { WarnIfNotSaved(UpdateCityDriver((control as TextBox)!.Text)); });
                 // The birth date row appears only when a date is stored, and the stored text must
                 // be in dd/MM/yyyy form or ParseExact throws inside the dispatcher call.
                 if (user.BirthDate != null)
                     SetDatos("BirthDate", new DatePicker { SelectedDate = DateTime.ParseExact(user.BirthDate, "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture), Margin = new Thickness(5, 2, 5, 2) }, control => 
-                    { if (control is DatePicker datePicker && datePicker.SelectedDate.HasValue) UpdateBirthDateDriver((datePicker.SelectedDate.Value)); });
+                    { if (control is DatePicker datePicker && datePicker.SelectedDate.HasValue) WarnIfNotSaved(UpdateBirthDateDriver((datePicker.SelectedDate.Value))); });
                 // Any loss of focus sends a PATCH, even when the text is unchanged, and the icon
                 // is shown even if the field was cleared.
-                SetDatos(L.T("Correo"), new TextBox { Text = user.Email ?? string.Empty }, control => { UpdateCorreoDriver((control as TextBox)!.Text); ImgCorreo.Visibility = Visibility.Visible; });
+                SetDatos(L.T("Correo"), new TextBox { Text = user.Email ?? string.Empty }, control => { WarnIfNotSaved(UpdateCorreoDriver((control as TextBox)!.Text)); ImgCorreo.Visibility = Visibility.Visible; });
                 if (user.Email != null && user.Email != string.Empty)
                     ImgCorreo.Visibility = Visibility.Visible;
-                SetDatos("Discord", new TextBox { Text = user.Discord ?? string.Empty }, control => { UpdateDiscordDriver((control as TextBox)!.Text); ImgDiscord.Visibility = Visibility.Visible; });
+                SetDatos("Discord", new TextBox { Text = user.Discord ?? string.Empty }, control => { WarnIfNotSaved(UpdateDiscordDriver((control as TextBox)!.Text)); ImgDiscord.Visibility = Visibility.Visible; });
                 if (user.Discord != null && user.Discord != string.Empty)
                     ImgDiscord.Visibility = Visibility.Visible;
-                SetDatos("Twitch", new TextBox { Text = user.Twitch ?? string.Empty }, control => { UpdateTwitchDriver((control as TextBox)!.Text); ImgTwitch.Visibility = Visibility.Visible; });
+                SetDatos("Twitch", new TextBox { Text = user.Twitch ?? string.Empty }, control => { WarnIfNotSaved(UpdateTwitchDriver((control as TextBox)!.Text)); ImgTwitch.Visibility = Visibility.Visible; });
                 if (user.Twitch != null && user.Twitch != string.Empty)
                     ImgTwitch.Visibility = Visibility.Visible;
-                SetDatos("Youtube", new TextBox { Text = user.Youtube ?? string.Empty }, control => { UpdateYoutubeDriver((control as TextBox)!.Text); ImgYoutube.Visibility = Visibility.Visible; });
+                SetDatos("Youtube", new TextBox { Text = user.Youtube ?? string.Empty }, control => { WarnIfNotSaved(UpdateYoutubeDriver((control as TextBox)!.Text)); ImgYoutube.Visibility = Visibility.Visible; });
                 if (user.Youtube != null && user.Youtube != string.Empty)
                     ImgYoutube.Visibility = Visibility.Visible;
-                SetDatos("Instagram", new TextBox { Text = user.Instagram ?? string.Empty }, control => { UpdateInstagramDriver((control as TextBox)!.Text); ImgInstagram.Visibility = Visibility.Visible; });
+                SetDatos("Instagram", new TextBox { Text = user.Instagram ?? string.Empty }, control => { WarnIfNotSaved(UpdateInstagramDriver((control as TextBox)!.Text)); ImgInstagram.Visibility = Visibility.Visible; });
                 if (user.Instagram != null && user.Instagram != string.Empty)
                     ImgInstagram.Visibility = Visibility.Visible;
-                SetDatos("X", new TextBox { Text = user.X ?? string.Empty }, control => { UpdateXDriver((control as TextBox)!.Text); ImgX.Visibility = Visibility.Visible; });
+                SetDatos("X", new TextBox { Text = user.X ?? string.Empty }, control => { WarnIfNotSaved(UpdateXDriver((control as TextBox)!.Text)); ImgX.Visibility = Visibility.Visible; });
                 if (user.X != null && user.X != string.Empty)
                     ImgX.Visibility = Visibility.Visible;
-                SetDatos("Facebook", new TextBox { Text = user.Facebook ?? string.Empty }, control => { UpdateFacebookDriver((control as TextBox)!.Text); ImgFacebook.Visibility = Visibility.Visible; });
+                SetDatos("Facebook", new TextBox { Text = user.Facebook ?? string.Empty }, control => { WarnIfNotSaved(UpdateFacebookDriver((control as TextBox)!.Text)); ImgFacebook.Visibility = Visibility.Visible; });
                 if (user.Facebook != null && user.Facebook != string.Empty)
                     ImgFacebook.Visibility = Visibility.Visible;
-                SetDatos("Tiktok", new TextBox { Text = user.Tiktok ?? string.Empty }, control => { UpdateTiktokDriver((control as TextBox)!.Text); ImgTikTok.Visibility = Visibility.Visible; });
+                SetDatos("Tiktok", new TextBox { Text = user.Tiktok ?? string.Empty }, control => { WarnIfNotSaved(UpdateTiktokDriver((control as TextBox)!.Text)); ImgTikTok.Visibility = Visibility.Visible; });
                 if (user.Tiktok != null && user.Tiktok != string.Empty)
                     ImgTikTok.Visibility = Visibility.Visible;
             });
@@ -215,6 +215,16 @@ namespace EvsaZo.Views.TabContent
             => System.Text.Json.JsonSerializer.Serialize(new Dictionary<string, string> { [field] = value });
  
         /// <summary>
+        /// The lost-focus handlers start an update without awaiting it; this awaits it and warns
+        /// when the server did not take the change (the API reports failures as "Error: ...").
+        /// </summary>
+        private async void WarnIfNotSaved(Task<string> update)
+        {
+            if ((await update).StartsWith("Error:"))
+                MessageBox.Show(L.T("No se pudo guardar el cambio. Inténtalo más tarde."), L.T("Perfil"), MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+
+        /// <summary>
         /// Each update sends a single-field JSON object, for example {"city":"Madrid"}, so the
         /// other profile fields are left as they are.
         /// </summary>
@@ -282,12 +292,19 @@ namespace EvsaZo.Views.TabContent
         }
 
         /// <summary>
-        /// The async void wrapper lets an ICommand action start the upload; exceptions from it are
-        /// not caught here.
+        /// The async void wrapper lets an ICommand action start the upload; its exceptions are
+        /// caught here and shown, so none escapes to the UI thread.
         /// </summary>
         private async void ChangeProfileImage(object parameter)
         {
-            await ChangeProfileImageAsync();
+            try
+            {
+                await ChangeProfileImageAsync();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(L.F("No se pudo cambiar la imagen: {0}", ex.Message), L.T("Perfil"), MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         private async Task ChangeProfileImageAsync()
@@ -358,7 +375,8 @@ namespace EvsaZo.Views.TabContent
                 // Ruta en el backend
                 string uploadPath = $"users/image/{user.Id}";
 
-                await _ixterelApiService!.PostAsync(uploadPath, content);
+                if ((await _ixterelApiService!.PostAsync(uploadPath, content)).StartsWith("Error:"))
+                    MessageBox.Show(L.T("No se pudo guardar el cambio. Inténtalo más tarde."), L.T("Perfil"), MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
     }

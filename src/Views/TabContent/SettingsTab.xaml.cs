@@ -141,7 +141,7 @@ public partial class SettingsTab : UserControl
                     {
                         UserId = driver.UserID,
                         Name = driver.UserName,
-                        IsConnected = driver.IsSpectator != 0
+                        IsConnected = driver.IsSpectator == 0
                     });
                 }
             }

@@ -438,6 +438,14 @@ namespace EvsaZo.Views.TabContent
             PanelRankingMedals.Visibility = isRanking ? Visibility.Visible : Visibility.Collapsed;
             // The medal bar for rankings always shows the driver cut-offs, whichever view is open.
             if (isRanking) UpdateRankingMedalsPanel();
+            // The time medal bar is repainted from the stored cut-offs, which may have changed
+            // while another view or metric was showing.
+            if (isTimes)
+            {
+                txtTimeGold.Text = "🥇  " + _goldCutoffTime;
+                txtTimeSilver.Text = "🥈  " + _silverCutoffTime;
+                txtTimeBronze.Text = "🥉  " + _bronzeCutoffTime;
+            }
 
             // Cabecera de la columna métrica en el panel Rankings = métrica activa (LIMPIEZA / ADELANTAM. / IRATING ±)
             if (isRanking)
@@ -1493,6 +1501,7 @@ namespace EvsaZo.Views.TabContent
             // Set before the request so LoadRankingIfNeeded and CanLoadMore see a load in
             // progress. Cleared in finally even if the fetch throws.
             cache.IsLoadingFirst = true;
+            cache.Offset = 0; // a first page starts at 0 even when the cache already holds rows
             try
             {
                 await FetchRankingDriversPage(metric, idx, isFirstPage: true);
@@ -1585,6 +1594,7 @@ namespace EvsaZo.Views.TabContent
             int idx = (int)metric;
             var cache = _rankingTeams[idx];
             cache.IsLoadingFirst = true;
+            cache.Offset = 0; // a first page starts at 0 even when the cache already holds rows
             try
             {
                 await FetchRankingTeamsPage(metric, idx, isFirstPage: true);
@@ -1664,6 +1674,7 @@ namespace EvsaZo.Views.TabContent
             int idx = (int)metric;
             var cache = _rankingMyTeam[idx];
             cache.IsLoadingFirst = true;
+            cache.Offset = 0; // a first page starts at 0 even when the cache already holds rows
             try
             {
                 await FetchRankingMyTeamPage(metric, idx, teamId, isFirstPage: true);
@@ -1742,6 +1753,7 @@ namespace EvsaZo.Views.TabContent
             int idx = (int)metric;
             var cache = _rankingCountry[idx];
             cache.IsLoadingFirst = true;
+            cache.Offset = 0; // a first page starts at 0 even when the cache already holds rows
             try
             {
                 await FetchRankingCountryPage(metric, idx, countryCode, isFirstPage: true);
@@ -1914,9 +1926,9 @@ namespace EvsaZo.Views.TabContent
                     }
                     foreach (var r in newRows) _resultsCollection.Add(r);
                     SetState(TimesState.Data);
-                    // The time medal bar is only updated when the driver-times panel is the one
-                    // showing.
-                    if (PanelDrivers.Visibility == Visibility.Visible)
+                    // The time medal bar is updated whenever it is showing, whichever time view is
+                    // open.
+                    if (PanelMedals.Visibility == Visibility.Visible)
                     {
                         // Null cut-offs show as just the emoji; concatenating null yields an empty
                         // string.

@@ -43,6 +43,9 @@ namespace EvsaZo.Views.Widgets
         private TimeSpan _telemetryInterval = TimeSpan.FromMilliseconds(250);
         // Record por sector: mejor tiempo de la sesión por (carIdx, índice de sector)
         private Dictionary<int, Dictionary<int, float>> _bestSectorTimesByDriver = new Dictionary<int, Dictionary<int, float>>();
+        // Guards the sector state and records: the telemetry thread writes them, the UI thread
+        // reads them and a session update clears them.
+        private readonly object _recordsLock = new object();
         // Pilotos con el sector actual invalidado (recién vistos o fuera de pista)
         private HashSet<int> _driverSectorInvalidated = new HashSet<int>();
 
@@ -160,7 +163,7 @@ namespace EvsaZo.Views.Widgets
                 DriversGrid.Columns.Insert(insertIndex, sectorColumn);
             }
             
-            RefreshSessionSectorRecords();
+            lock (_recordsLock) RefreshSessionSectorRecords();
         }
 
         private void RefreshSessionSectorRecords()
@@ -751,7 +754,7 @@ namespace EvsaZo.Views.Widgets
                     if (dt == null)
                     {
                         float pct = GetDriverLapDistancePct(data, carIdx);
-                        if (pct > 0) UpdateDriverSectorTimes(carIdx, pct, sessionTime, status);
+                        if (pct > 0) lock (_recordsLock) UpdateDriverSectorTimes(carIdx, pct, sessionTime, status);
                         continue;
                     }
    
@@ -797,7 +800,7 @@ namespace EvsaZo.Views.Widgets
                     if (status == "Fuera de pista" && (position == 0 || classPosition == 0))
                     {
                         float offTrackPct = GetDriverLapDistancePct(data, carIdx);
-                        if (offTrackPct > 0) UpdateDriverSectorTimes(carIdx, offTrackPct, sessionTime, status);
+                        if (offTrackPct > 0) lock (_recordsLock) UpdateDriverSectorTimes(carIdx, offTrackPct, sessionTime, status);
                         continue;
                     }
 
@@ -886,7 +889,7 @@ namespace EvsaZo.Views.Widgets
                     {
                         float lapDistPct = GetDriverLapDistancePct(data, carIdx);
                         if (lapDistPct > 0)
-                            UpdateDriverSectorTimes(carIdx, lapDistPct, sessionTime, status);
+                            lock (_recordsLock) UpdateDriverSectorTimes(carIdx, lapDistPct, sessionTime, status);
                     }
                 }
 
@@ -901,8 +904,9 @@ namespace EvsaZo.Views.Widgets
                     }));
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                AppLogger.Log($"[DriversTiming] Error en la muestra de telemetría: {ex.Message}");
             }
         }
 
@@ -1029,7 +1033,7 @@ namespace EvsaZo.Views.Widgets
             if (_sortPending)
             {
                 _sortPending = false;
-                SortDrivers();
+                lock (_recordsLock) SortDrivers();
                 // The view is refreshed so FilterDrivers re-evaluates positions and statuses after
                 // the re-sort.
                 System.Windows.Data.CollectionViewSource.GetDefaultView(DriverTimings)?.Refresh();
@@ -1037,7 +1041,7 @@ namespace EvsaZo.Views.Widgets
             if (_recordsPending)
             {
                 _recordsPending = false;
-                RefreshSessionSectorRecords();
+                lock (_recordsLock) RefreshSessionSectorRecords();
             }
         }
 
@@ -1197,12 +1201,15 @@ namespace EvsaZo.Views.Widgets
 
                 _driverByUserId.Clear();
                 _driverByCarIdx.Clear();
-                _bestSectorTimesByDriver.Clear();
-                _sessionBestSectorTimesByClass.Clear();
-                _driverLapStartTime.Clear();
-                _driverSectorStartTime.Clear();
-                _driverSectorCompletedTimes.Clear();
-                _driverCurrentSector.Clear();
+                lock (_recordsLock)
+                {
+                    _bestSectorTimesByDriver.Clear();
+                    _sessionBestSectorTimesByClass.Clear();
+                    _driverLapStartTime.Clear();
+                    _driverSectorStartTime.Clear();
+                    _driverSectorCompletedTimes.Clear();
+                    _driverCurrentSector.Clear();
+                }
                 _lastDriverStatus.Clear();
                 _positionData.Clear();
 
@@ -1313,9 +1320,12 @@ namespace EvsaZo.Views.Widgets
                     _driverByUserId[driver.UserID] = driverTiming;
                     _driverByCarIdx[driver.CarIdx] = driverTiming;
 
-                    if (!_bestSectorTimesByDriver.ContainsKey(driver.CarIdx))
+                    lock (_recordsLock)
                     {
-                        _bestSectorTimesByDriver[driver.CarIdx] = new Dictionary<int, float>();
+                        if (!_bestSectorTimesByDriver.ContainsKey(driver.CarIdx))
+                        {
+                            _bestSectorTimesByDriver[driver.CarIdx] = new Dictionary<int, float>();
+                        }
                     }
                 }
 

@@ -91,9 +91,14 @@ namespace EvsaZo.Views.Widgets
             var weekend = info?.WeekendInfo;
             var driver = info?.DriverInfo?.Drivers?.FirstOrDefault(d => d.CarIdx == info.DriverInfo.DriverCarIdx);
             // Offline or non-season sessions carry no season or user id, and there is no standing
-            // to look up for them.
+            // to look up for them; the previous race's status, key and car are dropped.
             if (weekend == null || driver == null || weekend.SeasonID <= 0 || driver.UserID <= 0)
+            {
+                _key = "";
+                _status = null;
+                _myCarIdx = -1;
                 return;
+            }
 
             _myCarIdx = driver.CarIdx;
             // This key identifies one race and one weekly challenge and class. Only a change in it

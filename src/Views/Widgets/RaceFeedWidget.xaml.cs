@@ -29,12 +29,16 @@ public partial class RaceFeedWidget : UserControl, IPlacementPreview
     public RaceFeedWidget()
     {
         InitializeComponent();
-        // The handler is attached for the life of the widget; every posted message becomes a plate
-        // with the lifetime from the current settings.
+        // The handler is attached for the life of the widget; every message posted outside a
+        // placement preview becomes a plate with the lifetime from the current settings.
         _feed.MessagePosted += Show;
     }
 
-    public void Show(FeedMessage message) => Add(message, TimeSpan.FromSeconds(_feed.Settings.Seconds));
+    public void Show(FeedMessage message)
+    {
+        // During a placement preview only the still sample plates are shown.
+        if (!_preview) Add(message, TimeSpan.FromSeconds(_feed.Settings.Seconds));
+    }
 
     private void Add(FeedMessage message, TimeSpan? lifetime)
     {

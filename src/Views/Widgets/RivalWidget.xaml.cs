@@ -358,10 +358,10 @@ namespace EvsaZo.Views.Widgets
             float elapsed = sessionTime - _lapStart[carIdx];
             int curIdx = CurrentSector(lapDistPct);
             if (curIdx == prevIdx) return;
-            // A lower sector index is accepted only when it is 0, the wrap at the line. Any other
-            // backward step, such as a jitter or reversing across a boundary, is ignored and keeps
-            // the current sector running.
-            if (curIdx < prevIdx && curIdx != 0) return;
+            // A lower sector index is accepted only from the last sector to 0, the wrap at the
+            // line. Any other backward step, such as a jitter or reversing across a boundary, is
+            // ignored and keeps the current sector running.
+            if (curIdx < prevIdx && (curIdx != 0 || prevIdx < _sectorCount - 1)) return;
 
             float sSince = elapsed - _sectorStart[carIdx];
             // A sector outside (0, 300) s is not stored and stays 0, which FmtSec shows as "—".
@@ -595,11 +595,12 @@ namespace EvsaZo.Views.Widgets
             AddTextCell(ComparisonGrid, 2, 1, "", Brushes.Transparent, FontWeights.Normal, 12, TextAlignment.Left);
 
             // Delta cells are always player minus rival, whatever the row order. A negative value,
-            // where the player is faster, is green.
-            if (_myLastSectors != null && _rivalLastSectors != null)
+            // where the player is faster, is green. The laps read once above are used, since the
+            // telemetry thread can clear the fields meanwhile.
+            if (top != null && bot != null)
             {
                 for (int i = 0; i < _sectorCount; i++)
-                    AddDeltaCell(ComparisonGrid, 2, i + 2, _myLastSectors[i] - _rivalLastSectors[i]);
+                    AddDeltaCell(ComparisonGrid, 2, i + 2, myFirst ? top[i] - bot[i] : bot[i] - top[i]);
                 AddDeltaCell(ComparisonGrid, 2, _sectorCount + 2, (float)(_myLastTotal.TotalSeconds - _rivalLastTotal.TotalSeconds));
             }
         }

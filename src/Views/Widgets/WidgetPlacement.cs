@@ -214,6 +214,16 @@ namespace EvsaZo.Views.Widgets
                 Save(target);
                 e.Handled = true;
             };
+            // Esc or any other loss of the capture mid-drag ends the drag too, saving where the
+            // widget was left; a release has already cleared _dragging and returns here.
+            frame.LostMouseCapture += (_, _) =>
+            {
+                if (_dragging != target)
+                    return;
+
+                _dragging = null;
+                Save(target);
+            };
 
             return frame;
         }

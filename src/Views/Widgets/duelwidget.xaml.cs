@@ -183,33 +183,43 @@ namespace EvsaZo.Views.Widgets
                 // Cada rival nuevo dispara sus dos peticiones (una vez cada una). El
                 // null de diccionario es "pidiendo": no repito mientras llega la
                 // respuesta, pero tampoco muestro "sin datos" todavía.
-                if (!_h2h.ContainsKey(view.RivalCustId))
+                // Both dictionaries are locked on themselves: replies write them on a pool thread
+                // while this thread and the UI thread read them.
+                lock (_h2h)
                 {
-                    // The null placeholder must be written before the request starts, or the next
-                    // 250 ms sample would fire a second request.
-                    _h2h[view.RivalCustId] = null;
-                    LoadHeadToHead(view.RivalCustId);
-                    DriverCountries.Request(_api, new[] { _myCustId, view.RivalCustId });
+                    if (!_h2h.ContainsKey(view.RivalCustId))
+                    {
+                        // The null placeholder must be written before the request starts, or the
+                        // next 250 ms sample would fire a second request.
+                        _h2h[view.RivalCustId] = null;
+                        LoadHeadToHead(view.RivalCustId);
+                        DriverCountries.Request(_api, new[] { _myCustId, view.RivalCustId });
+                    }
                 }
 
                 // The week key needs a season and a customer id; when either is missing no weekly
                 // stats are requested and none are shown.
                 var rivalWeekKey = WeekKey(view.RivalCarIdx);
-                if (rivalWeekKey != null && !_week.ContainsKey(rivalWeekKey))
+                lock (_week)
                 {
-                    _week[rivalWeekKey] = null;
-                    LoadWeek(rivalWeekKey);
+                    if (rivalWeekKey != null && !_week.ContainsKey(rivalWeekKey))
+                    {
+                        _week[rivalWeekKey] = null;
+                        LoadWeek(rivalWeekKey);
+                    }
                 }
 
                 // La posición de cada uno la sé ya; la fila 2 dice vuelta de la carrera
                 // (de la mía, es la misma para los dos).
                 var lap = data.GetInt("CarIdxLap", _myCarIdx);
+                HeadToHead? h2h;
+                lock (_h2h) h2h = _h2h.GetValueOrDefault(view.RivalCustId);
 
                 // Drawing runs on the UI thread because telemetry arrives on another thread.
                 Dispatcher.BeginInvoke(() => Show(
                     view,
                     lap,
-                    _h2h.GetValueOrDefault(view.RivalCustId)));
+                    h2h));
             }
             catch (System.Exception ex)
             {
@@ -266,7 +276,7 @@ namespace EvsaZo.Views.Widgets
 
             try
             {
-                _h2h[rivalCustId] = JsonSerializer.Deserialize<HeadToHead>(json);
+                lock (_h2h) _h2h[rivalCustId] = JsonSerializer.Deserialize<HeadToHead>(json);
             }
             catch (JsonException ex)
             {
@@ -289,7 +299,7 @@ namespace EvsaZo.Views.Widgets
             var json = await _api.GetOrNullAsync("iracing/driver-week-stats/" + key);
             if (string.IsNullOrEmpty(json) || json.StartsWith("Error:")) return;
 
-            try { _week[key] = JsonSerializer.Deserialize<DriverWeekStats>(json); }
+            try { lock (_week) _week[key] = JsonSerializer.Deserialize<DriverWeekStats>(json); }
             catch (JsonException ex)
             {
                 AppLogger.Log($"[Duel] Semana del rival no válida: {ex.Message}");
@@ -355,10 +365,12 @@ namespace EvsaZo.Views.Widgets
             if (rival is not null)
             {
                 var wk = WeekKey(v.RivalCarIdx);
+                DriverWeekStats? week = null;
+                if (wk is not null) lock (_week) week = _week.GetValueOrDefault(wk);
                 DriverInfoView.Fill(
                     RivalInfo,
                     rival,
-                    wk is null ? null : _week.GetValueOrDefault(wk));
+                    week);
             }
             else if (!_previewing)
             {
