@@ -45,11 +45,8 @@ namespace EvsaZo.Services
                 _buffer.Enqueue(line);
                 // Keeps at most 200 lines; the 201st pushes out the oldest.
                 if (_buffer.Count > MaxBufferLines) _buffer.Dequeue();
-            }
-            // File errors are swallowed so logging can never break the caller; the buffer line is
-            // already added. The lock keeps two threads' appends from colliding.
-            lock (_lock)
-            {
+                // File errors are swallowed so logging can never break the caller; the buffer line
+                // is already added. Appending under the lock keeps two threads' lines from colliding.
                 try
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(_logPath));

@@ -215,8 +215,8 @@ namespace EvsaZo.Views.TabContent
             => System.Text.Json.JsonSerializer.Serialize(new Dictionary<string, string> { [field] = value });
  
         /// <summary>
-        /// The lost-focus handlers start an update without awaiting it; this awaits it and warns
-        /// when the server did not take the change (the API reports failures as "Error: ...").
+        /// Awaits an update started by a lost-focus handler or the image upload and warns when the
+        /// server did not take the change (the API reports failures as "Error: ...").
         /// </summary>
         private async void WarnIfNotSaved(Task<string> update)
         {
@@ -375,8 +375,9 @@ namespace EvsaZo.Views.TabContent
                 // Ruta en el backend
                 string uploadPath = $"users/image/{user.Id}";
 
-                if ((await _ixterelApiService!.PostAsync(uploadPath, content)).StartsWith("Error:"))
-                    MessageBox.Show(L.T("No se pudo guardar el cambio. Inténtalo más tarde."), L.T("Perfil"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                var upload = _ixterelApiService!.PostAsync(uploadPath, content);
+                WarnIfNotSaved(upload);
+                await upload;
             }
         }
     }

@@ -440,12 +440,7 @@ namespace EvsaZo.Views.TabContent
             if (isRanking) UpdateRankingMedalsPanel();
             // The time medal bar is repainted from the stored cut-offs, which may have changed
             // while another view or metric was showing.
-            if (isTimes)
-            {
-                txtTimeGold.Text = "🥇  " + _goldCutoffTime;
-                txtTimeSilver.Text = "🥈  " + _silverCutoffTime;
-                txtTimeBronze.Text = "🥉  " + _bronzeCutoffTime;
-            }
+            if (isTimes) ShowTimeMedalCutoffs();
 
             // Cabecera de la columna métrica en el panel Rankings = métrica activa (LIMPIEZA / ADELANTAM. / IRATING ±)
             if (isRanking)
@@ -1928,14 +1923,7 @@ namespace EvsaZo.Views.TabContent
                     SetState(TimesState.Data);
                     // The time medal bar is updated whenever it is showing, whichever time view is
                     // open.
-                    if (PanelMedals.Visibility == Visibility.Visible)
-                    {
-                        // Null cut-offs show as just the emoji; concatenating null yields an empty
-                        // string.
-                        txtTimeGold.Text = "🥇  " + _goldCutoffTime;
-                        txtTimeSilver.Text = "🥈  " + _silverCutoffTime;
-                        txtTimeBronze.Text = "🥉  " + _bronzeCutoffTime;
-                    }
+                    if (PanelMedals.Visibility == Visibility.Visible) ShowTimeMedalCutoffs();
                 }), System.Windows.Threading.DispatcherPriority.Background);
             }
             catch (Exception ex)
@@ -1943,6 +1931,14 @@ namespace EvsaZo.Views.TabContent
                 AppLogger.Log($"[TimesTab] Error tiempos: {ex.Message}");
                 if (isFirstPage) Dispatcher.Invoke(() => SetState(TimesState.Empty));
             }
+        }
+
+        private void ShowTimeMedalCutoffs()
+        {
+            // Null cut-offs show as just the emoji; concatenating null yields an empty string.
+            txtTimeGold.Text = "🥇  " + _goldCutoffTime;
+            txtTimeSilver.Text = "🥈  " + _silverCutoffTime;
+            txtTimeBronze.Text = "🥉  " + _bronzeCutoffTime;
         }
 
         // Tiempos del team
