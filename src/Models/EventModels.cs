@@ -1,4 +1,4 @@
-namespace IRacingData.Models;
+namespace EvsaZo.Models;
 
 /// <summary>
 /// A league from GET iracing/leagues. EventsTab reads the replies case-insensitively, so the

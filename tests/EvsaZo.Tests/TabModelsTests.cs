@@ -2,7 +2,6 @@ using System.Text.Json;
 using EvsaZo.Models;
 using EvsaZo.Services;
 using EvsaZo.Tests.Support;
-using IRacingData.Models;
 
 namespace EvsaZo.Tests;
 

@@ -9,7 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Threading.Tasks;
-using IRacingData.Models;
+using EvsaZo.Models;
 using EvsaZo.Services;
 using EvsaZo.Localization;
 
