@@ -1,6 +1,6 @@
 namespace EvsaZo.Services
 {
-  /// <summary>Which feed a GET /feed/events request filters on — the "Recientes" chips (M4).</summary>
+  /// <summary>Which feed a GET /feed/events request filters on — the "Recientes" chips.</summary>
   public enum FeedKind
   {
     /// <summary>

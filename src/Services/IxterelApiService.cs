@@ -152,7 +152,7 @@ public class IxterelApiService
             using var response = await _httpClient.SendAsync(request);
             var statusCode = (int)response.StatusCode;
             var body = await response.Content.ReadAsStringAsync();
-            return ((int)statusCode, body);
+            return (statusCode, body);
         }
         catch (Exception ex)
         {

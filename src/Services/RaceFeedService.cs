@@ -99,7 +99,7 @@ public sealed class RaceFeedService
 
         // Computed before the fields are overwritten, because it compares the new roster against
         // the old one.
-        bool roster = info.WeekendInfo.SubSessionID != _subsession
+        bool rosterChanged = info.WeekendInfo.SubSessionID != _subsession
             || !cars.Keys.ToHashSet().SetEquals(_cars.Keys)
             || info.DriverInfo.DriverCarIdx != _myCarIdx;
 
@@ -112,7 +112,7 @@ public sealed class RaceFeedService
         _myName = me?.UserName ?? "";
         _cars = cars;
 
-        if (roster)
+        if (rosterChanged)
             _engine = null; // el participante ha cambiado: seguimiento nuevo
     }
 
@@ -175,14 +175,14 @@ public sealed class RaceFeedService
                 (m.Kind == FeedKind.Overtake || m.Kind == FeedKind.Leader)
                 && m.Cars.Count == 2 && m.Cars[0] == _myCarIdx);
 
-            foreach (var onTrack in overtakes)
+            foreach (var overtake in overtakes)
             {
                 // The position comes from the engine rank, and the lap is read only when the car
                 // index is inside the array bounds.
                 if (engine.RankOf(_myCarIdx) is { } position
                     && _myCarIdx >= 0 && _myCarIdx < lap.Length)
                 {
-                    StreamChat.ReportOvertake(_myCustId, _myName, onTrack.Whom, position, lap[_myCarIdx]);
+                    StreamChat.ReportOvertake(_myCustId, _myName, overtake.Whom, position, lap[_myCarIdx]);
                 }
             }
 

@@ -248,7 +248,7 @@ public sealed class BackendStandIn : IDisposable
     }
 
     private static JsonArray Filter(JsonArray list, string field, string value) =>
-        new(list.OfType<JsonObject>().Where(o => o[field]?.ToString() == value).Select(o => (JsonNode)o.DeepClone()).ToArray());
+        new(list.OfType<JsonObject>().Where(o => o[field]?.ToString() == value).Select(o => o.DeepClone()).ToArray());
 
     /// <summary>Takes out of the list at the path the items whose field has the value, and adds the item if given.</summary>
     private void Replace(string listPath, string field, string value, JsonNode? item = null)
