@@ -12,8 +12,8 @@ namespace EvsaZo.Clips
     {
         private readonly Dictionary<int, TelemetryEventDetector> _detectors = new();
         private readonly Dictionary<int, int> _lastState = new();
-        private readonly Dictionary<int, int> _knownEvents = new();          // eventos ya publicados por sesiĂ³n
-        private readonly Dictionary<int, List<ClipEvent>> _earlier = new();  // de una conexiĂ³n anterior
+        private readonly Dictionary<int, int> _knownEvents = new();          // eventos ya publicados por sesión
+        private readonly Dictionary<int, List<ClipEvent>> _earlier = new();  // de una conexión anterior
         private readonly IReadOnlyDictionary<int, string> _names;
         private readonly double _battleGap, _battleSeconds;
         private readonly bool _contacts;
@@ -44,7 +44,7 @@ namespace EvsaZo.Clips
 
             // En carrera, el verde es el paso de un estado previo (1 a 3) a corriendo. Si la primera
             // lectura ya llega en corriendo no se sabe cuándo se dio, y no se sella.
-            if (isRace && session.Green == null && !firstSample && before >= 1 && before < 4 && state == RaceLogic.StateRacing)
+            if (isRace && session.Green == null && !firstSample && before >= 1 && before < RaceLogic.StateRacing && state == RaceLogic.StateRacing)
             {
                 session.Green = t;
                 session.GreenLeader = Leader(laps, pcts, positions);
@@ -55,9 +55,9 @@ namespace EvsaZo.Clips
             }
             if (_classStarts.TryGetValue(sessionNum, out var starts) && session.Green is { } green)
             {
-                var before2 = starts.Starts.Count;
+                var startsBefore = starts.Starts.Count;
                 starts.Feed(t, pcts, onPitRoad);
-                if (starts.Starts.Count != before2) { session.ClassStarts = starts.Starts.ToList(); Dirty = true; }
+                if (starts.Starts.Count != startsBefore) { session.ClassStarts = starts.Starts.ToList(); Dirty = true; }
                 // Tracking stops once every class has its start, or 300 s after the green. A class
                 // whose pack never forms gets no start.
                 if (starts.Done || t > green + ClassStartSeconds) _classStarts.Remove(sessionNum);

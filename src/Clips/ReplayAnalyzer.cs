@@ -358,7 +358,7 @@ public class ReplayAnalyzer
                     lastAdvance = DateTime.UtcNow;
                     // The checkered flag is only passed on when the session state is trusted;
                     // otherwise a stale state could mark the finish.
-                    detector.Checkered = stateTrusted && state == 5;
+                    detector.Checkered = stateTrusted && state == RaceLogic.StateCheckered;
                     detector.Feed(
                         t,
                         _sdk.CarIdxLap(),
@@ -374,7 +374,7 @@ public class ReplayAnalyzer
                     break;
 
                 // The session is over, when its state can be trusted.
-                if (stateTrusted && state >= 6)
+                if (stateTrusted && state >= RaceLogic.StateCoolDown)
                     break;
                 // Playback that stops advancing for more than 3 s is taken as the end of the
                 // replay, which also keeps the loop from spinning forever when the end is unknown.
@@ -503,7 +503,7 @@ public class ReplayAnalyzer
 
     /// <summary>
     /// The race's leading car: the position column in one-class sessions, our
-    /// class's with a multiclass grid (iCarIdxPosition is the overall place).
+    /// class's with a multiclass grid (CarIdxPosition is the overall place).
     /// </summary>
     private int? StartLeader(IEnumerable<int> cars, int? startClass)
     {

@@ -119,7 +119,7 @@ public class TelemetryEventDetector
         _detectContacts = true;
         // Sets the contact gap to 5 m as a fraction of a lap. Example: 5000 m gives 0.001. Tracks
         // of 500 m or less, or of unknown length, keep the default.
-        if (trackMeters is { } m && m > Bins) _contactGap = 5.0 / m;
+        if (trackMeters is { } m && m > 500) _contactGap = 5.0 / m;
     }
 
     // Tiempo de vuelta, si se conoce: la batalla se mide en tiempo y depende de él.
