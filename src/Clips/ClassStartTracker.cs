@@ -19,7 +19,7 @@ namespace EvsaZo.Clips
         /// afterwards. A class with no car on track gets no entry, so it is never tracked and does
         /// not count towards Done.
         /// </summary>
-        private Dictionary<int, int>? _need;        // coches por salida, segĂºn cuĂ¡ntos de cada clase hay
+        private Dictionary<int, int>? _need;        // coches por salida, según cuántos de cada clase hay
         public List<ClassStart> Starts { get; } = new();
         public bool Done => _need != null && Starts.Count == _need.Count;
 

@@ -187,7 +187,7 @@ public class ClipJob
                 // Portada del resumen (solo con ffmpeg).
                 if (createSummary && exporter.HasFfmpeg && analyzer.CoverMoment is { } cover)
                     coverImagePath = await RecordCoverAsync(sdk, recorder, exporter,
-                        cover.Item1, cover.Item2, analyzer.PlayerCarIdx, token);
+                        cover.SessionNum, cover.Time, analyzer.PlayerCarIdx, token);
             }
             finally
             {
@@ -285,8 +285,8 @@ public class ClipJob
             var done = await exporter.ExportAsync(recorded, outputs, e.Caption,
                 warning => Report("warning", warning), token);
             // Only formats the exporter actually returned are kept, in the order requested.
-            var done_paths = formats.Where(done.ContainsKey).Select(f => done[f]).ToList();
-            if (done_paths.Count == 0)
+            var donePaths = formats.Where(done.ContainsKey).Select(f => done[f]).ToList();
+            if (donePaths.Count == 0)
             {
                 Report("clip_failed", L.F("Clip {0}/{1}: no se ha podido convertir", index, total), index, total);
                 return;
@@ -294,14 +294,14 @@ public class ClipJob
             // The lock guards the shared dictionary, which is written from the continuation of a
             // different clip each time.
             lock (produced)
-                produced[index] = done_paths;
-            var pc_paths = done_paths.Where(p => !IsStreamOnly(p)).ToList();
-            var names = string.Join(", ", pc_paths.Select(p => Path.GetFileName(Path.GetDirectoryName(p)!)));
+                produced[index] = donePaths;
+            var pcPaths = donePaths.Where(p => !IsStreamOnly(p)).ToList();
+            var names = string.Join(", ", pcPaths.Select(p => Path.GetFileName(Path.GetDirectoryName(p)!)));
             Report("clip_done", L.F("Clip {0}/{1} listo: {2} ({3})", index, total, name, names),
-                index, total, pc_paths);
+                index, total, pcPaths);
             // The raw recording is deleted only when every requested format was produced. After a
             // partial failure it is kept so it can be converted again.
-            if (_settings.DeleteRawRecording && done_paths.Count == formats.Count)
+            if (_settings.DeleteRawRecording && donePaths.Count == formats.Count)
             {
                 try { File.Delete(recorded); }
                 catch { /* ya no estaba o sigue en uso */ }

@@ -63,7 +63,7 @@ public class ClipSettings
     public bool StreamSummary { get; set; } = true;
     public bool DeleteRawRecording { get; set; } = false;
 
-    public string Audio { get; set; } = "music";         // music | sound | both | none
+    public string Audio { get; set; } = "music";         // music | game | none
     public static string DefaultMusicDir => System.IO.Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EvsaZo", "musica");
     public static string StreamSummaryPath => System.IO.Path.Combine(

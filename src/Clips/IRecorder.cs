@@ -5,8 +5,7 @@ using System.Threading.Tasks;
 namespace EvsaZo.Clips;
 
 /// <summary>The operations the clip manager needs from a hosting app's recorder. OBS is the first
-/// implementation (obs-websocket); other hosts can be added behind the same interface. An
-/// abstraction over a recording host is the Plugin → Provider rule applied to external software.</summary>
+/// implementation (obs-websocket); other hosts can be added behind the same interface.</summary>
 public interface IRecorder : System.IDisposable
 {
   /// <summary>

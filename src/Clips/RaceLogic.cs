@@ -140,10 +140,10 @@ namespace EvsaZo.Clips
                     while (hi - lo > precision)
                     {
                         var mid = (lo + hi) / 2;
-                        var state2 = stateAt(mid);
+                        var midState = stateAt(mid);
                         // Here any state of 4 or more counts as running. In the main scan the
                         // cool-down state does not.
-                        if (state2 != null && state2 >= StateRacing) hi = mid; else lo = mid;
+                        if (midState != null && midState >= StateRacing) hi = mid; else lo = mid;
                     }
                     return hi;
                 }

@@ -366,15 +366,15 @@ public sealed class ReplaySdk : IDisposable
                      ?? new List<IRacingSdkSessionInfo.CameraInfoModel.GroupModel>();
         // Preferred groups are tried in the caller's order and the first one present in the
         // session wins; names match case-insensitively.
-        var tv1 = preferredGroups.Select(name =>
+        var preferredGroup = preferredGroups.Select(name =>
                       groups.FirstOrDefault(g =>
                           string.Equals(g.GroupName, name, StringComparison.OrdinalIgnoreCase)))
                   .FirstOrDefault(g => g != null);
 
-        int groupNum = tv1?.GroupNum ?? ReadInt("CamGroupNumber");
+        int groupNum = preferredGroup?.GroupNum ?? ReadInt("CamGroupNumber");
         // A preferred group is used from its camera 0; without one the group and camera currently
         // active in the sim are kept, so only the focused car changes.
-        int cameraNum = tv1 != null ? 0 : ReadInt("CamCameraNumber");
+        int cameraNum = preferredGroup != null ? 0 : ReadInt("CamCameraNumber");
 
         // The switch is addressed by the car's raw number, not its CarIdx, so the driver entry is
         // looked up first.
