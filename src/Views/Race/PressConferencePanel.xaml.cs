@@ -85,7 +85,7 @@ namespace EvsaZo.Views.Race
             DeleteButton.IsEnabled = !_press.IsBusy;
             // The counter uses the raw length, spaces included, against the 280-character limit
             // shown in the hint.
-            CounterText.Text = $"{StatementBox.Text.Length}/{280}";
+            CounterText.Text = $"{StatementBox.Text.Length}/{PressConferenceService.MaxLength}";
 
             MessageText.Text = _press.Message;
             MessageText.Visibility = string.IsNullOrEmpty(_press.Message)

@@ -254,7 +254,7 @@ namespace EvsaZo.Views.TabContent
 
             // The 1 MB limit (1024 * 1024 = 1,048,576 bytes) is checked on file size before the
             // path is kept, so a rejected file leaves the previous choice in place.
-            if (new System.IO.FileInfo(dialog.FileName).Length > 1024 * 1024)
+            if (new System.IO.FileInfo(dialog.FileName).Length > CommunityService.MaxLogoBytes)
             {
                 SetMessage(RequestMessage, L.T("El logo tiene que ser una imagen de hasta 1 MB."), ok: false);
                 return;

@@ -339,7 +339,7 @@ namespace EvsaZo.Views.TabContent
             {
                 // This endpoint returns a bare JSON array of Ranking, with no self or results
                 // wrapper, unlike the other two.
-                var url = $"{"iracing/team"}/{teamId}/ranking";
+                var url = $"iracing/team/{teamId}/ranking";
                 AppLogger.Log($"[RankingTab] mi equipo: llamando API: {url}");
                 var responseData = await _ixterelApiService.GetAsync(url);
                 if (string.IsNullOrEmpty(responseData) || responseData.StartsWith("Error:"))

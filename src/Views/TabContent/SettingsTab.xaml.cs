@@ -25,7 +25,7 @@ public partial class SettingsTab : UserControl
     /// Zero is the class leader target's id, so before any pick the leader is the rival that gets
     /// reselected.
     /// </summary>
-    private int _sessionRivalUserId = 0;
+    private int _sessionRivalUserId = RivalTarget.ClassLeader;
 
     private int _userId = 0;
     private int _serieId = 0;
@@ -96,9 +96,9 @@ public partial class SettingsTab : UserControl
     /// </summary>
     private static List<RaceDriver> DynamicRivals() => new()
     {
-        new RaceDriver { UserId = 0,  Name = L.T("🏎️  Líder de clase") },
-        new RaceDriver { UserId = -1, Name = L.T("⬆️  Piloto de delante") },
-        new RaceDriver { UserId = -2, Name = L.T("⬇️  Piloto de detrás") },
+        new RaceDriver { UserId = RivalTarget.ClassLeader, Name = L.T("🏎️  Líder de clase") },
+        new RaceDriver { UserId = RivalTarget.CarAhead, Name = L.T("⬆️  Piloto de delante") },
+        new RaceDriver { UserId = RivalTarget.CarBehind, Name = L.T("⬇️  Piloto de detrás") },
     };
 
     private void OnSessionUpdated(IRacingSdkSessionInfo sessionInfo)

@@ -173,7 +173,7 @@ namespace EvsaZo.Views.Widgets
                 _selected = target;
                 // Each wheel notch changes the scale by 0.1 in its direction, however large Delta
                 // is.
-                ChangeScale(target, e.Delta > 0 ? 0.1 : -0.1);
+                ChangeScale(target, e.Delta > 0 ? OverlayLayout.ScaleStep : -OverlayLayout.ScaleStep);
                 e.Handled = true;
             };
 
@@ -262,7 +262,7 @@ namespace EvsaZo.Views.Widgets
         /// Only the "Overlay" target has a fixed size and shows no percentage.
         /// </summary>
         private static bool Scalable(Target target) =>
-            target.Key != "Overlay";
+            target.Key != OverlayLayout.Tabs;
 
         /// <summary>
         /// A null delta resets the scale to 1.
@@ -286,7 +286,7 @@ namespace EvsaZo.Views.Widgets
         private void MoveTo(Target target, double left, double top, bool save)
         {
             // "Overlay" is fitted by the tabs' size, all other targets by their natural size.
-            var size = target.Key == "Overlay"
+            var size = target.Key == OverlayLayout.Tabs
                 ? OverlayLayout.TabsSize
                 : OverlayLayout.NaturalSize(target.Widget);
 
@@ -340,7 +340,7 @@ namespace EvsaZo.Views.Widgets
                     _selected,
                     e.Key is Key.D0 or Key.NumPad0
                         ? null
-                        : e.Key is Key.Add or Key.OemPlus ? 0.1 : -0.1);
+                        : e.Key is Key.Add or Key.OemPlus ? OverlayLayout.ScaleStep : -OverlayLayout.ScaleStep);
                 e.Handled = true;
                 return;
             }
