@@ -365,8 +365,7 @@ namespace EvsaZo
                 IntPtr foregroundWindow = GetForegroundWindow();
                 if (foregroundWindow == IntPtr.Zero) return false;
 
-                var ourWindow = new WindowInteropHelper(this).Handle;
-                IntPtr ourHwnd = ourWindow;
+                IntPtr ourHwnd = new WindowInteropHelper(this).Handle;
                 // Focus on the overlay itself, or on any window of this process, counts as the
                 // simulator being in front, so clicking a widget does not hide it.
                 if (foregroundWindow == ourHwnd) return true;

@@ -40,9 +40,6 @@ namespace EvsaZo.Views
 		}
 	}
 
-	/// <summary>
-	/// Simplified TabBar - logic only, UI defined in XAML
-	/// </summary>
 	public partial class TabBar : UserControl
 	{
 		private static readonly TimeSpan _updateCheckInterval = TimeSpan.FromHours(1);
@@ -405,7 +402,6 @@ namespace EvsaZo.Views
 			if (_seriesId != sessionInfo.WeekendInfo.SeriesID)
 			{
 				_seriesId = sessionInfo.WeekendInfo.SeriesID;
-				var iracingRepo = new IracingRepository(_ixterelApiService);
 				HasSeriesChallenges = "true";
 			}
 		}

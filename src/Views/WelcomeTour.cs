@@ -271,12 +271,12 @@ public sealed class WelcomeTour
 		// Hidden or not yet laid out elements yield null, so the step shows the full dim without a
 		// hole. TransformToAncestor needs the element to be a visual descendant of the window.
 		if (element is not { IsVisible: true, ActualWidth: > 0 }) return null;
-		var origin = element.TransformToAncestor(_window)
+		var bounds = element.TransformToAncestor(_window)
 			.TransformBounds(new Rect(element.RenderSize));
 		// Grows the hole by 6 on each side, so the accent ring and the 6 radius corners sit around
 		// the element, not on it.
-		origin.Inflate(6, 6);
-		return origin;
+		bounds.Inflate(6, 6);
+		return bounds;
 	}
 
 	/// <summary>La burbuja va bajo el elemento explicado si cabe y, si no, encima; los

@@ -14,7 +14,7 @@ public partial class StatsTab : UserControl
         InitializeComponent();
     }
 
-    public void Show(int seriesId, string HasSeriesChallenges)
+    public void Show(int seriesId, string hasSeriesChallenges)
     {
     }
 }

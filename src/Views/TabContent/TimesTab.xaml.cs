@@ -1349,7 +1349,7 @@ namespace EvsaZo.Views.TabContent
                 }
 
                 foreach (var row in items)
-                    row.Tier = GetTeamTier(row.BestTime);
+                    row.Tier = GetTimeTier(row.BestTime);
 
                 // El usuario va primero y marcado como actual
                 var myRow = items.FirstOrDefault(r => r.DriverId == userId);
@@ -1892,7 +1892,7 @@ namespace EvsaZo.Views.TabContent
                 if (isFirstPage)
                 {
                     // The cut-offs are taken from the first page only. They are written before the
-                    // tiers below are computed, because GetTeamTier reads these fields.
+                    // tiers below are computed, because GetTimeTier reads these fields.
                     _goldCutoffTime = page.MedalCutoffs?.Gold?.MetricFmt;
                     _silverCutoffTime = page.MedalCutoffs?.Silver?.MetricFmt;
                     _bronzeCutoffTime = page.MedalCutoffs?.Bronze?.MetricFmt;
@@ -1901,12 +1901,12 @@ namespace EvsaZo.Views.TabContent
                 if (isFirstPage && page.Self != null)
                 {
                     page.Self.IsCurrentUser = true;
-                    page.Self.Tier = GetTeamTier(page.Self.BestTime);
+                    page.Self.Tier = GetTimeTier(page.Self.BestTime);
                     _resultsSelfDriverId = page.Self.DriverId;
                 }
 
                 var newRows = page.Results.Where(r => r.DriverId != _resultsSelfDriverId).ToList();
-                foreach (var row in newRows) row.Tier = GetTeamTier(row.BestTime);
+                foreach (var row in newRows) row.Tier = GetTimeTier(row.BestTime);
                 // results is assigned in GetResults before the first page, and LoadMoreResults
                 // checks it is not null, so it is set here.
                 results.AddRange(newRows);
@@ -2015,7 +2015,7 @@ namespace EvsaZo.Views.TabContent
                     // The team row's Rank is copied from Position so the same column can show both
                     // kinds of row.
                     page.Self.Rank = page.Self.Position;
-                    page.Self.Tier = GetTeamTier(page.Self.BestTime);
+                    page.Self.Tier = GetTimeTier(page.Self.BestTime);
                     _teamResultsSelfTeamId = page.Self.TeamId;
                 }
 
@@ -2024,7 +2024,7 @@ namespace EvsaZo.Views.TabContent
                 foreach (var row in newRows)
                 {
                     row.Rank = row.Position;
-                    row.Tier = GetTeamTier(row.BestTime);
+                    row.Tier = GetTimeTier(row.BestTime);
                 }
                 teamResults.AddRange(newRows);
                 _teamResultsOffset += page.Results.Count;
@@ -2103,7 +2103,7 @@ namespace EvsaZo.Views.TabContent
                     _bronzeCutoffTime = cutoffs.Bronze?.MetricFmt;
                 }
 
-                foreach (var row in myTeamResults) row.Tier = GetTeamTier(row.BestTime);
+                foreach (var row in myTeamResults) row.Tier = GetTimeTier(row.BestTime);
 
                 // Tu fila primera y resaltada
                 var myResult = myTeamResults.FirstOrDefault(w => w.DriverId == userId);
@@ -2182,7 +2182,7 @@ namespace EvsaZo.Views.TabContent
                     _bronzeCutoffTime = cutoffs.Bronze?.MetricFmt;
                 }
 
-                foreach (var row in countryResults) row.Tier = GetTeamTier(row.BestTime);
+                foreach (var row in countryResults) row.Tier = GetTimeTier(row.BestTime);
 
                 // Tu fila primera y resaltada, como Drivers/MyTeam
                 var myResult = countryResults.FirstOrDefault(w => w.DriverId == userId);
@@ -2209,17 +2209,17 @@ namespace EvsaZo.Views.TabContent
         }
 
         // Tier color para los tiempos
-        private string GetTeamTier(string teamTime)
+        private string GetTimeTier(string lapTime)
         {
-            if (_goldCutoffTime == null || string.IsNullOrEmpty(teamTime)) return "Normal";
+            if (_goldCutoffTime == null || string.IsNullOrEmpty(lapTime)) return "Normal";
             try
             {
                 // Any parse error of the row or of a cut-off lands in the catch and the row is
                 // "Normal".
-                TimeSpan teamTimeSpan = ParseLapTime(teamTime);
-                if (teamTimeSpan <= ParseLapTime(_goldCutoffTime)) return "Gold";
-                if (_silverCutoffTime != null && teamTimeSpan <= ParseLapTime(_silverCutoffTime)) return "Silver";
-                if (_bronzeCutoffTime != null && teamTimeSpan <= ParseLapTime(_bronzeCutoffTime)) return "Bronze";
+                TimeSpan lapTimeSpan = ParseLapTime(lapTime);
+                if (lapTimeSpan <= ParseLapTime(_goldCutoffTime)) return "Gold";
+                if (_silverCutoffTime != null && lapTimeSpan <= ParseLapTime(_silverCutoffTime)) return "Silver";
+                if (_bronzeCutoffTime != null && lapTimeSpan <= ParseLapTime(_bronzeCutoffTime)) return "Bronze";
             }
             catch { /* Ignorar tiempos malformados */ }
             return "Normal";

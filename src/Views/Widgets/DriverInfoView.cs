@@ -145,7 +145,7 @@ public static class DriverInfoView
         // If there is nothing to show, the panel is left cleared.
         if (tiles.Count == 0) return;
 
-        var muted = (Brush)Res("BroadcastMutedBrush");
+        var muted = Res("BroadcastMutedBrush");
 
         var grid = new Grid();
         grid.RowDefinitions.Add(new() { Height = GridLength.Auto });
@@ -180,7 +180,7 @@ public static class DriverInfoView
             FrameworkElement value;
             if (t.Tone == Tone.License)
             {
-                var chip = new Border
+                value = new Border
                 {
                     Background = LicenseBrush(rival.LicColor),
                     CornerRadius = new CornerRadius(3),
@@ -188,13 +188,12 @@ public static class DriverInfoView
                     HorizontalAlignment = HorizontalAlignment.Center,
                     Child = Text(t.Value, Brushes.White, FontWeights.Bold, 15),
                 };
-                value = chip;
             }
             else
             {
                 var color = t.Tone switch
                 {
-                    Tone.Good => (Brush)Res("BroadcastGoodBrush"),
+                    Tone.Good => Res("BroadcastGoodBrush"),
                     Tone.Bad => Res("BroadcastBadBrush"),
                     _ => Brushes.White,
                 };

@@ -1181,9 +1181,9 @@ namespace EvsaZo.Views.Widgets
             _lastSessionInfo = sessionInfo;
             _myCarIdx = sessionInfo.DriverInfo?.DriverCarIdx ?? -1;
 
-            int newCurrentSession = _currentSession;
-            string sessionType = (newCurrentSession >= 0 && sessionInfo.SessionInfo?.Sessions?.Count > newCurrentSession)
-                ? sessionInfo.SessionInfo.Sessions[newCurrentSession].SessionType ?? ""
+            int currentSession = _currentSession;
+            string sessionType = (currentSession >= 0 && sessionInfo.SessionInfo?.Sessions?.Count > currentSession)
+                ? sessionInfo.SessionInfo.Sessions[currentSession].SessionType ?? ""
                 : "";
 
             // Any change of session type (ignoring an unknown one) or of the weekend's series,
@@ -1336,8 +1336,6 @@ namespace EvsaZo.Views.Widgets
                 driverTiming.LicColor = driver.LicColor;
                 driverTiming.ClubName = driver.ClubName;
                 driverTiming.CountryCode = DriverCountries.CodeOf(driver.UserID);
-
-                _positionData.TryGetValue(driver.CarIdx, out var posData);
 
                 // Actualizar tiempos de vuelta
                 UpdateLapTimes(driverTiming, driver);

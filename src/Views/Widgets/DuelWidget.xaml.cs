@@ -266,9 +266,9 @@ namespace EvsaZo.Views.Widgets
 
             // When the series is known the record is limited to that series; with no series id the
             // query is left off.
-            var seasonQuery = _seriesId > 0 ? $"?seriesId={_seriesId}" : "";
+            var seriesQuery = _seriesId > 0 ? $"?seriesId={_seriesId}" : "";
             var json = await _api.GetAsync(
-                $"iracing/head-to-head/{_myCustId}/{rivalCustId}{seasonQuery}");
+                $"iracing/head-to-head/{_myCustId}/{rivalCustId}{seriesQuery}");
 
             // An empty body or one starting with "Error:" is treated as no data and leaves the
             // pending entry unchanged.
@@ -316,10 +316,8 @@ namespace EvsaZo.Views.Widgets
             // The driver ahead always goes on the left, whether that is me or the rival.
             if (meAhead)
             {
-                var myName = _myName;
-                var myPos = v.MyPosition;
-                leftName = myName;
-                leftPos = myPos;
+                leftName = _myName;
+                leftPos = v.MyPosition;
                 rightName = v.RivalName;
                 rightPos = v.RivalPosition;
             }

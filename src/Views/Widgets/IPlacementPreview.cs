@@ -4,7 +4,7 @@ namespace EvsaZo.Views.Widgets;
 /// Implemented by widgets that expose a fixed corner (WidgetHost). Lets the
 /// Layout editor pin a widget wherever the pin selector is pointing while it
 /// is open — the grid clipping and the expandable side switch use a widget's
-/// real fixed edges (M8). WidgetHost injects the behavior; other widgets
+/// real fixed edges. WidgetHost injects the behavior; other widgets
 /// (Event, Tab, SummaryDriver) never implement this interface.
 /// </summary>
 public interface IPlacementPreview

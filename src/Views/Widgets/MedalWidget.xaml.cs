@@ -221,10 +221,10 @@ namespace EvsaZo.Views.Widgets
             // Lap times from the service are kept as seconds times 10000, so a 92.134 s lap
             // becomes 921340, the unit the preview's 921340 target uses. A lap no faster than the
             // current stored value can't raise the medal, so it is skipped.
-            double hundredthsapprox = best * 10000d;
-            if (target.Value is { } current && hundredthsapprox >= current)
+            double tenThousandths = best * 10000d;
+            if (target.Value is { } current && tenThousandths >= current)
                 return;
-            var medal = Medals.MedalFor(target, hundredthsapprox, false);
+            var medal = Medals.MedalFor(target, tenThousandths, false);
             if (Medals.Improves(target, medal))
                 Dispatcher.BeginInvoke(() =>
                     ShowToast(L.F("⏱  Vuelta de {0}: {1}", RaceFeedEngine.LapTime(best), Prize(medal))));

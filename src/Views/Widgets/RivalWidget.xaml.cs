@@ -232,10 +232,10 @@ namespace EvsaZo.Views.Widgets
         /// </summary>
         private void UpdateDynamicRival(IRacingSdkData data)
         {
-            var leaderIdx = RivalTarget.Pick(_rivalUserId, _myCarIdx, MyClassPositions(data));
-            if (leaderIdx == _rivalCarIdx) return;
+            var targetIdx = RivalTarget.Pick(_rivalUserId, _myCarIdx, MyClassPositions(data));
+            if (targetIdx == _rivalCarIdx) return;
 
-            if (leaderIdx < 0)
+            if (targetIdx < 0)
             {
                 // Only forgets when a rival was actually being tracked. With no pick and no rival
                 // there is nothing to clear.
@@ -249,7 +249,7 @@ namespace EvsaZo.Views.Widgets
 
             ForgetRival();
 
-            _rivalCarIdx = leaderIdx;
+            _rivalCarIdx = targetIdx;
             // Both last laps are dropped so the next comparison pairs laps driven against the same
             // rival, not a lap from the previous one.
             _rivalLastSectors = null;
@@ -257,8 +257,8 @@ namespace EvsaZo.Views.Widgets
 
             // The fallback label depends on the dynamic mode (-1 ahead, -2 behind, otherwise
             // leader). It is used only when the car has no driver entry in the last session info.
-            _rivalName = _lastSessionInfo?.DriverInfo?.Drivers?.FirstOrDefault(x => x.CarIdx == leaderIdx)?.UserName
-                ?? (_rivalUserId == -1 ? Localization.L.T("Rival delante") : _rivalUserId == -2 ? Localization.L.T("Rival detrás") : Localization.L.T("Líder"));
+            _rivalName = _lastSessionInfo?.DriverInfo?.Drivers?.FirstOrDefault(x => x.CarIdx == targetIdx)?.UserName
+                ?? (_rivalUserId == RivalTarget.CarAhead ? Localization.L.T("Rival delante") : _rivalUserId == RivalTarget.CarBehind ? Localization.L.T("Rival detrás") : Localization.L.T("Líder"));
         }
 
         // El rival anterior puede llevarse a medio registrar una vuelta (_lapStart/_sectorStart
@@ -321,11 +321,11 @@ namespace EvsaZo.Views.Widgets
             {
                 // Overall position, not class position, is what the chips and the position delta
                 // show. Zero or less keeps the previous value.
-                int plat = data.GetInt("CarIdxPosition", carIdx);
-                if (plat > 0)
+                int position = data.GetInt("CarIdxPosition", carIdx);
+                if (position > 0)
                 {
-                    if (carIdx == _myCarIdx) _myLastPosition = plat;
-                    else _rivalLastPosition = plat;
+                    if (carIdx == _myCarIdx) _myLastPosition = position;
+                    else _rivalLastPosition = position;
                 }
             }
             catch { }
@@ -363,11 +363,11 @@ namespace EvsaZo.Views.Widgets
             // ignored and keeps the current sector running.
             if (curIdx < prevIdx && (curIdx != 0 || prevIdx < _sectorCount - 1)) return;
 
-            float sSince = elapsed - _sectorStart[carIdx];
+            float sectorTime = elapsed - _sectorStart[carIdx];
             // A sector outside (0, 300) s is not stored and stays 0, which FmtSec shows as "—".
             // The prevIdx bound guards against an index from before a sector-count change.
-            if (sSince > 0f && sSince < 300f && prevIdx < _sectorCount)
-                _curSectors[carIdx][prevIdx] = sSince;
+            if (sectorTime > 0f && sectorTime < 300f && prevIdx < _sectorCount)
+                _curSectors[carIdx][prevIdx] = sectorTime;
 
             if (curIdx < prevIdx) // cruzó la salida/meta
             {

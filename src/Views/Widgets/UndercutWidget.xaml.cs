@@ -153,7 +153,7 @@ namespace EvsaZo.Views.Widgets
                 // The card is hidden only on the tick the tracker stops producing a view after
                 // being active. The placement preview stays up.
                 if (wasActive && !_previewing)
-                    Dispatcher.BeginInvoke(new Func<Visibility>(() => Visibility = Visibility.Hidden));
+                    Dispatcher.BeginInvoke(new Action(() => Visibility = Visibility.Hidden));
                 return;
             }
 
@@ -264,7 +264,7 @@ namespace EvsaZo.Views.Widgets
                 L.T("Tú"),
                 new UndercutRow(5, L.T("Rival delante"), 1.8, true),
                 new UndercutRow(7, L.T("Rival detrás"), 3.4, false),
-                2, 1, 5));
+                2, 1, UndercutTracker.LapsShown));
         }
 
         public void EndPlacementPreview()
