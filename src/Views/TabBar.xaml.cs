@@ -1,7 +1,6 @@
 using EvsaZo.Localization;
 using EvsaZo.Models;
 using EvsaZo.Providers;
-using EvsaZo.Repositories;
 using EvsaZo.Services;
 using EvsaZo.ViewModels;
 using EvsaZo.Views.TabContent;
